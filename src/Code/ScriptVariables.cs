@@ -1,0 +1,9 @@
+namespace DarkQuestSilverlight
+{
+    public class ScriptVariable
+    {
+        public string Id;
+        public string Name;
+        public string Value;
+    }
+}

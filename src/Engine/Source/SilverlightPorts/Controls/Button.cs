@@ -1,0 +1,9 @@
+namespace System.Windows.Controls
+{
+    public class Button : ButtonBase
+    {
+        public Button()
+        {
+        }
+    }
+}

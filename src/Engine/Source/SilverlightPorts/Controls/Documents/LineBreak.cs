@@ -1,0 +1,9 @@
+namespace System.Windows.Documents
+{
+    public sealed class LineBreak : Inline
+    {
+        public LineBreak()
+        {
+        }
+    }
+}

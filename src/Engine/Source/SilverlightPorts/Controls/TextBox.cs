@@ -1,0 +1,7 @@
+namespace System.Windows.Controls
+{
+    public class TextBox : Control
+    {
+        public string Text;
+    }
+}

@@ -1,0 +1,9 @@
+namespace DarkQuestSilverlight
+{
+    public class ScriptCounter
+    {
+        public string Id;
+        public int Value;
+        public ScriptComponent Script;
+    }
+}

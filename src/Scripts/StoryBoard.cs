@@ -1,0 +1,8 @@
+namespace DarkQuestSilverlight
+{
+    public class TableData
+    {
+        public string Id;
+        public ScriptComponent Script;
+    }
+}

@@ -1,0 +1,8 @@
+namespace DarkQuestSilverlight
+{
+    public class TextHeader
+    {
+        public string Id;
+        public string Text;
+    }
+}

@@ -1,0 +1,9 @@
+namespace System.Windows.Media.Effects
+{
+    public abstract class Effect
+    {
+        protected Effect()
+        {
+        }
+    }
+}

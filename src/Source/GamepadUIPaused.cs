@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Microsoft.Xna.Framework;
 using System.Windows;
 using System.Windows.Media.Animation;
+using DarkQuestSilverlight;
 
 namespace XNAClient
 {

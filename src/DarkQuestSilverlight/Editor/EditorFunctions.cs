@@ -1,11 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Security;
-using System.Runtime.InteropServices.Automation;
 using Microsoft.Xna.Framework;
 
 namespace DarkQuestSilverlight

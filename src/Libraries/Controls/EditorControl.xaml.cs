@@ -1,6 +1,5 @@
 namespace DarkQuestSilverlight.Controls
 {
-    using DarkQuest;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AdventureEditor.MyContent;
 using Microsoft.Xna.Framework;
 using System.Windows.Controls;
 using System.Windows;

@@ -1,4 +1,3 @@
-using XNAServer;
 
 public static class SharedAppConstants
 {

@@ -1,11 +1,6 @@
 using Microsoft.Xna.Framework.Input;
 
-using DarkQuestRPG;
-using DarkQuestRPG.PartyInventory;
-using DarkQuestRPG.Network;
-using DarkQuestRPG.Models;
 using System.Windows.Controls;
-using DarkQuestRPG.PartyInventory.Control;
 
 namespace XNAClient {
     public class GamepadUIConfirmDeleteMenu : GamepadUI {

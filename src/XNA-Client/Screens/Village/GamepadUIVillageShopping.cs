@@ -2,12 +2,7 @@ using System.Collections.Generic;
 
 using Microsoft.Xna.Framework.Input;
 
-using DarkQuestRPG;
-using DarkQuestRPG.PartyInventory;
-using DarkQuestRPG.Network;
-using DarkQuestRPG.Models;
 using System.Windows.Controls;
-using DarkQuestRPG.PartyInventory.Control;
 using System.Windows.Media.Animation;
 
 namespace XNAClient {

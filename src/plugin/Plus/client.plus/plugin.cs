@@ -284,7 +284,7 @@ namespace DarkQuestSilverlight.Controls
 							}
 						}
 
-						if (!mapobject.Presentator.Culled && mapobject.Layer != MapLayerId.Parameters)
+						if (!mapobject.Presentator.Culled && mapobject.Layer != MapLayerId.Edit)
 						{
 							// HEALTH BARS
 							// This whole method is sort of hacky.
@@ -598,10 +598,10 @@ namespace DarkQuestSilverlight.Controls
 									double tilesWidth = ((Texture2D)p.TextureRef).Width;
 									double tilesHeight = ((Texture2D)p.TextureRef).Height;
 
-									p.TexCoordX = mapobject.TileIndex.X * (tilesWidth / mapobject.AtlasWidth) / tilesWidth;
-									p.TexCoordY = mapobject.TileIndex.Y * (tilesHeight / mapobject.AtlasHeight) / tilesHeight;
-									p.TexCoordZ = p.TexCoordX + ((tilesWidth / mapobject.AtlasWidth) / tilesWidth);
-									p.TexCoordW = p.TexCoordY + ((tilesHeight / mapobject.AtlasHeight) / tilesHeight);
+									p.TexCoordX = (float)(mapobject.TileIndex.X * (tilesWidth / mapobject.AtlasWidth) / tilesWidth);
+									p.TexCoordY = (float)(mapobject.TileIndex.Y * (tilesHeight / mapobject.AtlasHeight) / tilesHeight);
+									p.TexCoordZ = (float)(p.TexCoordX + ((tilesWidth / mapobject.AtlasWidth) / tilesWidth));
+									p.TexCoordW = (float)(p.TexCoordY + ((tilesHeight / mapobject.AtlasHeight) / tilesHeight));
 									p.IsAtlas = true;
 								}
 								else
@@ -714,7 +714,7 @@ namespace DarkQuestSilverlight.Controls
 
 									if (mapobject.IsBlockingAttacksThisTurn && mapobject.PrimaryShieldPresentator != null)
 									{
-										Presentator c = mapobject.Presentator;
+										MapobjectPresentator c = mapobject.Presentator;
 
 										mapobject.PrimaryShieldPresentator.Visible = true;
 										mapobject.PrimaryWeaponPresentator.Visible = false;
@@ -741,7 +741,7 @@ namespace DarkQuestSilverlight.Controls
 
 			if (mapobject == null)
 			{
-				DrawLayers[(int)MapLayerId.Spell].Remove(presentator);
+				DrawLayers[(int)MapLayerId.Effects].Remove(presentator);
 			}
 			else
 			{
@@ -766,9 +766,9 @@ namespace DarkQuestSilverlight.Controls
 					// Handle primtives.
 					if (mapobject.PrimaryShieldPresentator != null)
 					{
-						DrawLayers[(int)MapLayerId.Shield].Remove(mapobject.PrimaryShieldPresentator);
-						DrawLayers[(int)MapLayerId.Weapon].Remove(mapobject.PrimaryWeaponPresentator);
-						DrawLayers[(int)MapLayerId.Weapon].Remove(mapobject.PrimaryWeaponAttackPresentator);
+						DrawLayers[(int)MapLayerId.Shields].Remove(mapobject.PrimaryShieldPresentator);
+						DrawLayers[(int)MapLayerId.Weapons].Remove(mapobject.PrimaryWeaponPresentator);
+						DrawLayers[(int)MapLayerId.Weapons].Remove(mapobject.PrimaryWeaponAttackPresentator);
 					}
 
 					// Handle character spells.
@@ -776,7 +776,7 @@ namespace DarkQuestSilverlight.Controls
 					{
 						for (int i = 0; i < mapobject.SpellIconPresentators.Length; i++)
 						{
-							DrawLayers[(int)MapLayerId.Spell].Remove(mapobject.SpellIconPresentators[i]);
+							DrawLayers[(int)MapLayerId.Effects].Remove(mapobject.SpellIconPresentators[i]);
 						}
 					}
 
@@ -785,7 +785,7 @@ namespace DarkQuestSilverlight.Controls
 					{
 						for (int i = 0; i < mapobject.HealthBarPresentators.Length; i++)
 						{
-							DrawLayers[(int)MapLayerId.HealthBar].Remove(mapobject.HealthBarPresentators[i]);
+							DrawLayers[(int)MapLayerId.Healthbars].Remove(mapobject.HealthBarPresentators[i]);
 						}
 					}
 				}
@@ -799,8 +799,8 @@ namespace DarkQuestSilverlight.Controls
 			if (mapobject == null)
 			{
 				// First remove from old place...
-				DrawLayers[(int)MapLayerId.Spell].Remove(presentator);
-				DrawLayers[(int)MapLayerId.Spell].Insert(0, presentator);
+				DrawLayers[(int)MapLayerId.Effects].Remove(presentator);
+				DrawLayers[(int)MapLayerId.Effects].Insert(0, presentator);
 			}
 			else
 			{
@@ -843,21 +843,21 @@ namespace DarkQuestSilverlight.Controls
 					// Handle primtives.
 					if (mapobject.PrimaryShieldPresentator != null)
 					{
-						DrawLayers[(int)MapLayerId.Shield].Remove(mapobject.PrimaryShieldPresentator);
-						DrawLayers[(int)MapLayerId.Weapon].Remove(mapobject.PrimaryWeaponPresentator);
-						DrawLayers[(int)MapLayerId.Weapon].Remove(mapobject.PrimaryWeaponAttackPresentator);
+						DrawLayers[(int)MapLayerId.Shields].Remove(mapobject.PrimaryShieldPresentator);
+						DrawLayers[(int)MapLayerId.Weapons].Remove(mapobject.PrimaryWeaponPresentator);
+						DrawLayers[(int)MapLayerId.Weapons].Remove(mapobject.PrimaryWeaponAttackPresentator);
 
 						if (firstTrueOrLastFalse)
 						{
-							DrawLayers[(int)MapLayerId.Shield].Insert(0, mapobject.PrimaryShieldPresentator);
-							DrawLayers[(int)MapLayerId.Weapon].Insert(0, mapobject.PrimaryWeaponPresentator);
-							DrawLayers[(int)MapLayerId.Weapon].Insert(0, mapobject.PrimaryWeaponAttackPresentator);
+							DrawLayers[(int)MapLayerId.Shields].Insert(0, mapobject.PrimaryShieldPresentator);
+							DrawLayers[(int)MapLayerId.Weapons].Insert(0, mapobject.PrimaryWeaponPresentator);
+							DrawLayers[(int)MapLayerId.Weapons].Insert(0, mapobject.PrimaryWeaponAttackPresentator);
 						}
 						else
 						{
-							DrawLayers[(int)MapLayerId.Shield].Add(mapobject.PrimaryShieldPresentator);
-							DrawLayers[(int)MapLayerId.Weapon].Add(mapobject.PrimaryWeaponPresentator);
-							DrawLayers[(int)MapLayerId.Weapon].Add(mapobject.PrimaryWeaponAttackPresentator);
+							DrawLayers[(int)MapLayerId.Shields].Add(mapobject.PrimaryShieldPresentator);
+							DrawLayers[(int)MapLayerId.Weapons].Add(mapobject.PrimaryWeaponPresentator);
+							DrawLayers[(int)MapLayerId.Weapons].Add(mapobject.PrimaryWeaponAttackPresentator);
 						}
 					}
 
@@ -866,15 +866,15 @@ namespace DarkQuestSilverlight.Controls
 					{
 						for (int i = 0; i < mapobject.SpellIconPresentators.Length; i++)
 						{
-							DrawLayers[(int)MapLayerId.Spell].Remove(mapobject.SpellIconPresentators[i]);
+							DrawLayers[(int)MapLayerId.Effects].Remove(mapobject.SpellIconPresentators[i]);
 
 							if (firstTrueOrLastFalse)
 							{
-								DrawLayers[(int)MapLayerId.Spell].Insert(0, mapobject.SpellIconPresentators[i]);
+								DrawLayers[(int)MapLayerId.Effects].Insert(0, mapobject.SpellIconPresentators[i]);
 							}
 							else
 							{
-								DrawLayers[(int)MapLayerId.Spell].Add(mapobject.SpellIconPresentators[i]);
+								DrawLayers[(int)MapLayerId.Effects].Add(mapobject.SpellIconPresentators[i]);
 							}
 						}
 					}
@@ -884,15 +884,15 @@ namespace DarkQuestSilverlight.Controls
 					{
 						for (int i = 0; i < mapobject.HealthBarPresentators.Length; i++)
 						{
-							DrawLayers[(int)MapLayerId.HealthBar].Remove(mapobject.HealthBarPresentators[i]);
+							DrawLayers[(int)MapLayerId.Healthbars].Remove(mapobject.HealthBarPresentators[i]);
 
 							if (firstTrueOrLastFalse)
 							{
-								DrawLayers[(int)MapLayerId.HealthBar].Insert(0, mapobject.HealthBarPresentators[i]);
+								DrawLayers[(int)MapLayerId.Healthbars].Insert(0, mapobject.HealthBarPresentators[i]);
 							}
 							else
 							{
-								DrawLayers[(int)MapLayerId.HealthBar].Add(mapobject.HealthBarPresentators[i]);
+								DrawLayers[(int)MapLayerId.Healthbars].Add(mapobject.HealthBarPresentators[i]);
 							}
 						}
 					}
@@ -909,8 +909,8 @@ namespace DarkQuestSilverlight.Controls
 
 			if (mapobject == null)
 			{
-				DrawLayers[(int)MapLayerId.Spell].Add(presentator);
-				presentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Spell];
+				DrawLayers[(int)MapLayerId.Effects].Add(presentator);
+				presentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Effects];
 			}
 			else
 			{
@@ -993,13 +993,13 @@ namespace DarkQuestSilverlight.Controls
 				// Add primtives.
 				if (mapobject.PrimaryShieldPresentator != null)
 				{
-					DrawLayers[(int)MapLayerId.Shield].Add(mapobject.PrimaryShieldPresentator);
-					DrawLayers[(int)MapLayerId.Weapon].Add(mapobject.PrimaryWeaponPresentator);
-					DrawLayers[(int)MapLayerId.Weapon].Add(mapobject.PrimaryWeaponAttackPresentator);
+					DrawLayers[(int)MapLayerId.Shields].Add(mapobject.PrimaryShieldPresentator);
+					DrawLayers[(int)MapLayerId.Weapons].Add(mapobject.PrimaryWeaponPresentator);
+					DrawLayers[(int)MapLayerId.Weapons].Add(mapobject.PrimaryWeaponAttackPresentator);
 
-					mapobject.PrimaryShieldPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Shield];
-					mapobject.PrimaryWeaponPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Weapon];
-					mapobject.PrimaryWeaponAttackPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Weapon];
+					mapobject.PrimaryShieldPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Shields];
+					mapobject.PrimaryWeaponPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Weapons];
+					mapobject.PrimaryWeaponAttackPresentator.DrawLayerRef = DrawLayers[(int)MapLayerId.Weapons];
 				}
 
 				// Add character spells.
@@ -1007,8 +1007,8 @@ namespace DarkQuestSilverlight.Controls
 				{
 					for (int i = 0; i < mapobject.SpellIconPresentators.Length; i++)
 					{
-						DrawLayers[(int)MapLayerId.Spell].Add(mapobject.SpellIconPresentators[i]);
-						mapobject.SpellIconPresentators[i].DrawLayerRef = DrawLayers[(int)MapLayerId.Spell];
+						DrawLayers[(int)MapLayerId.Effects].Add(mapobject.SpellIconPresentators[i]);
+						mapobject.SpellIconPresentators[i].DrawLayerRef = DrawLayers[(int)MapLayerId.Effects];
 					}
 				}
 
@@ -1017,8 +1017,8 @@ namespace DarkQuestSilverlight.Controls
 				{
 					for (int i = 0; i < mapobject.HealthBarPresentators.Length; i++)
 					{
-						DrawLayers[(int)MapLayerId.HealthBar].Add(mapobject.HealthBarPresentators[i]);
-						mapobject.HealthBarPresentators[i].DrawLayerRef = DrawLayers[(int)MapLayerId.Spell];
+						DrawLayers[(int)MapLayerId.Healthbars].Add(mapobject.HealthBarPresentators[i]);
+						mapobject.HealthBarPresentators[i].DrawLayerRef = DrawLayers[(int)MapLayerId.Effects];
 					}
 				}
 			}

@@ -33,10 +33,10 @@ public int CharacterIndex = 0;
 public bool IsCompleted = false;
 public int Speed;
 public float Scale;
-public CutscenePhaseId Phase = CutscenePhaseId.ShowingMessage;
+public CutscenePhaseId Phase = CutscenePhaseId.Playing;
 public CutsceneCompletedNextStepId CutsceneCompletedNextStep = CutsceneCompletedNextStepId.None;
 public string HeroChosenId;
-public DarkQuestSilverlight.VillageNpcConversationId ConversationId = DarkQuestSilverlight.VillageNpcConversationId.None;
+public VillageNpcConversationId ConversationId = VillageNpcConversationId.None;
 public int HeroIndexShoping = 0;
 	public CutsceneControl()
 	{

@@ -80,10 +80,10 @@ namespace DarkQuestSilverlight
 		}
 		public void SaveLiveDataToVariables()
 		{
-			IntVariables[(int)CheckpointExpansionPackIntVariable.Turnsspentinazkallor] = AppData.Session.Azkallor.TimesIntervened;
-			IntVariables[(int)CheckpointExpansionPackIntVariable.LuckyStars] = AppData.Session.LuckyStarsFound;
-			IntVariables[(int)CheckpointExpansionPackIntVariable.CurrentScore] = AppData.Session.Score;
-			IntVariables[(int)CheckpointExpansionPackIntVariable.Gold] = (int)AppData.Session.PartyGold;
+			IntVariables[(int)CheckpointExpansionPackDataIntId.AzkallorInterventions] = AppData.Session.Azkallor.TimesIntervened;
+			IntVariables[(int)CheckpointExpansionPackDataIntId.LuckyStarReward] = AppData.Session.LuckyStarsFound;
+			IntVariables[(int)CheckpointExpansionPackDataIntId.LevelScore] = AppData.Session.Score;
+			IntVariables[(int)CheckpointExpansionPackDataIntId.Gold] = (int)AppData.Session.PartyGold;
 
 			Heroes.Clear();
 			for (int i = 0; i < AppData.Session.HeroRefs.Count; i++)

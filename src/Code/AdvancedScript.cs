@@ -1,3 +1,4 @@
+using System.Windows;
 using Microsoft.Xna.Framework;
 
 namespace DarkQuestSilverlight
@@ -5,7 +6,7 @@ namespace DarkQuestSilverlight
     public class AdvancedScript : IScripts
     {
         public AdvancedScriptId Id;
-        public XmlNameValuePair[] NameValues;
+        public NameValuePair[] NameValues;
         public AdvancedScript[] Subscripts;
         public ScriptVariable[] Variables;
         public XmlData InnerData;

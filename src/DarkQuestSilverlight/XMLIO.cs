@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using System.Text;
 using System.IO;
 
@@ -8,7 +9,7 @@ namespace DarkQuestSilverlight
     public class XmlData
     {
         public string Type;
-        public List<XmlNameValuePair> NameValues = new List<XmlNameValuePair>(); 
+        public List<NameValuePair> NameValues = new List<NameValuePair>(); 
         public List<XmlData> Children = new List<XmlData>();
         public XmlData Parent;
         public XmlData Root;
@@ -74,7 +75,7 @@ namespace DarkQuestSilverlight
             {
                 string name = reader.ReadString();
                 string value = reader.ReadString();
-                NameValues.Add(new XmlNameValuePair(name, value));
+                NameValues.Add(new NameValuePair(name, value));
             }
 
             int childCount = reader.ReadInt32();

@@ -174,6 +174,11 @@ namespace DarkQuestSilverlight
         AutoCamera,
         ShowPathBeforeMoving,
         ShowPathRadius,
+        MusicAndSound,
+        MouseControl,
+        EasyCombatAssist,
+        AdvancedCombatAspects,
+        MouseHoverInformation,
     }
     
 	public enum GeneralModifierId : int
@@ -372,6 +377,33 @@ namespace DarkQuestSilverlight
         Edit, // Not available for display
 
         Count,
+    }
+
+    // MapControl's names for the layers Game1 draws by MapLayerId.
+    public enum DrawLayerId
+    {
+        FloorShared = MapLayerId.FloorAtlas,
+        Floors = MapLayerId.Floor,
+        OverlayShared = MapLayerId.MovementOverlayCanvas,
+        OverlayShared2 = MapLayerId.SpellOverlayCanvas,
+        Debris = MapLayerId.GroundDebris,
+        Walls = MapLayerId.Wall,
+        SpecialBeforeObject = MapLayerId.SpecialBeforeUnits,
+        Loots = MapLayerId.Loot,
+        LootGold = MapLayerId.LootGold,
+        Characters = MapLayerId.Units,
+        SpecialAfterObject = MapLayerId.SpecialAfterUnits,
+        Specials = MapLayerId.Special,
+        Fog = MapLayerId.Fog,
+        Effects = MapLayerId.Effects,
+        HealthBars = MapLayerId.Healthbars,
+        Edit = MapLayerId.Edit,
+    }
+
+    public enum UnitInterfaceChildren
+    {
+        Damage,
+        Evade,
     }
 
     public enum MapObjectType

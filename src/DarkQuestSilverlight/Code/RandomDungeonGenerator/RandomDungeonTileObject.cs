@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using System.Runtime.Serialization.Json;
 using DarkQuestSilverlight;
 using Microsoft.Xna.Framework;
@@ -64,7 +65,7 @@ namespace AdventureEditor.RandomDungeonGenerators
 
         public List<string> ScriptRefs;
 
-        public List<XmlNameValuePair> DynamicVariables;
+        public List<NameValuePair> DynamicVariables;
 
         // This tileobject might need a reference to a ConnectionPoint that leads to - or is occupied by another room
         public RandomDungeonLinkedRoomConnectionPoint ConnectionPoint;  

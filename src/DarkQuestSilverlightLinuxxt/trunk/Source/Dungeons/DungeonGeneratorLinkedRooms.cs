@@ -42,7 +42,7 @@ namespace AdventureEditor.RandomDungeonGenerators
             }
         }
 
-        private string GetXmlIdFromMapObject(RandomDungeonTileObject tile, List<DarkQuestSilverlight.XmlNameValuePair> pairs)
+        private string GetXmlIdFromMapObject(RandomDungeonTileObject tile, List<System.Windows.NameValuePair> pairs)
         {
             switch (tile.Id)
             {
@@ -59,43 +59,43 @@ namespace AdventureEditor.RandomDungeonGenerators
                     {
                         if (HasTileTypeAt(tile.X, tile.Y + 1, RandomFamilyTileId.Wall))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "0" });
+                            pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "0" });
                         }
                         else if (HasTileTypeAt(tile.X + 1, tile.Y, RandomFamilyTileId.Wall))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "270" });
+                            pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "270" });
                         }
                         else if (HasTileTypeAt(tile.X - 1, tile.Y, RandomFamilyTileId.Wall))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "90" });
+                            pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "90" });
                         }
                         else if (HasTileTypeAt(tile.X, tile.Y - 1, RandomFamilyTileId.Wall))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "180" });
+                            pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "180" });
                         }
                         return "Chest2Tiles";
                     }
                 case RandomFamilyTileId.Debris:
-                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("RenderAngle", RandomRange(1, 360).ToString()));
-                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("PixelOffset", new DarkQuestSilverlight.GridCell(RandomRange(-20, 20), RandomRange(-20, 20)).ToString()));
+                    pairs.Add(new System.Windows.NameValuePair("RenderAngle", RandomRange(1, 360).ToString()));
+                    pairs.Add(new System.Windows.NameValuePair("PixelOffset", new DarkQuestSilverlight.GridCell(RandomRange(-20, 20), RandomRange(-20, 20)).ToString()));
                     return tile.SpecificId.ToString();
                 case RandomFamilyTileId.Torch:
                     {
                         if (HasTileTypeAt(tile.X - 1, tile.Y, RandomFamilyTileId.Floor))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("RenderAngle", "0"));
+                            pairs.Add(new System.Windows.NameValuePair("RenderAngle", "0"));
                         }
                         else if (HasTileTypeAt(tile.X, tile.Y - 1, RandomFamilyTileId.Floor))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("RenderAngle", "90"));
+                            pairs.Add(new System.Windows.NameValuePair("RenderAngle", "90"));
                         }
                         else if (HasTileTypeAt(tile.X + 1, tile.Y, RandomFamilyTileId.Floor))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("RenderAngle", "180"));
+                            pairs.Add(new System.Windows.NameValuePair("RenderAngle", "180"));
                         }
                         else if (HasTileTypeAt(tile.X, tile.Y + 1, RandomFamilyTileId.Floor))
                         {
-                            pairs.Add(new DarkQuestSilverlight.XmlNameValuePair("RenderAngle", "270"));
+                            pairs.Add(new System.Windows.NameValuePair("RenderAngle", "270"));
                         }
                         return "Torch";
                     }
@@ -109,38 +109,38 @@ namespace AdventureEditor.RandomDungeonGenerators
                                 tile.ScriptRefs.Add("DoorJammed");
                                 if (HasTileTypeAt(tile.X, tile.Y + 1, RandomFamilyTileId.Floor))
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "0" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "0" });
                                 }
                                 else if (HasTileTypeAt(tile.X + 1, tile.Y, RandomFamilyTileId.Floor))
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "270" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "270" });
                                 }
                                 else if (HasTileTypeAt(tile.X - 1, tile.Y, RandomFamilyTileId.Floor))
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "90" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "90" });
                                 }
                                 else if (HasTileTypeAt(tile.X, tile.Y - 1, RandomFamilyTileId.Floor))
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "180" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "180" });
                                 }
                             }
                             else
                             {
                                 if (tile.RoomDirection == DungeonGeneratorDirectionId.Top)
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "0" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "0" });
                                 }
                                 else if (tile.RoomDirection == DungeonGeneratorDirectionId.Right)
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "90" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "90" });
                                 }
                                 else if (tile.RoomDirection == DungeonGeneratorDirectionId.Bottom)
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "180" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "180" });
                                 }
                                 else if (tile.RoomDirection == DungeonGeneratorDirectionId.Left)
                                 {
-                                    pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "270" });
+                                    pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "270" });
                                 }
                             }
                             return "DoorNew3x2";
@@ -176,19 +176,19 @@ namespace AdventureEditor.RandomDungeonGenerators
                         {
                             if (tile.RoomDirection == DungeonGeneratorDirectionId.Top)
                             {
-                                pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "0" });
+                                pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "0" });
                             }
                             else if (tile.RoomDirection == DungeonGeneratorDirectionId.Right)
                             {
-                                pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "90" });
+                                pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "90" });
                             }
                             else if (tile.RoomDirection == DungeonGeneratorDirectionId.Bottom)
                             {
-                                pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "180" });
+                                pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "180" });
                             }
                             else if (tile.RoomDirection == DungeonGeneratorDirectionId.Left)
                             {
-                                pairs.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "RenderAngle", Value = "270" });
+                                pairs.Add(new System.Windows.NameValuePair() { Name = "RenderAngle", Value = "270" });
                             }
                             return "DoorFloor";
                         }
@@ -286,9 +286,9 @@ namespace AdventureEditor.RandomDungeonGenerators
                 string xmlId = GetXmlIdFromMapObject(SingleTiles[i], mapObjectData.NameValues);
                 if (xmlId != null)
                 {
-                    mapObjectData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "Name", Value = SingleTiles[i].Name });
-                    mapObjectData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "Id", Value = xmlId });
-                    mapObjectData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "Position", Value = SingleTiles[i].X.ToString() + "," + SingleTiles[i].Y.ToString() });
+                    mapObjectData.NameValues.Add(new System.Windows.NameValuePair() { Name = "Name", Value = SingleTiles[i].Name });
+                    mapObjectData.NameValues.Add(new System.Windows.NameValuePair() { Name = "Id", Value = xmlId });
+                    mapObjectData.NameValues.Add(new System.Windows.NameValuePair() { Name = "Position", Value = SingleTiles[i].X.ToString() + "," + SingleTiles[i].Y.ToString() });
                     root.Children.Add(mapObjectData);
 
                     // randomise the tile itself
@@ -296,7 +296,7 @@ namespace AdventureEditor.RandomDungeonGenerators
                     {
                         case RandomFamilyTileId.Floor:
                             {
-                                mapObjectData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "TileIndex", Value = RandomRange(0, 3) + "," + RandomRange(0, 3) });
+                                mapObjectData.NameValues.Add(new System.Windows.NameValuePair() { Name = "TileIndex", Value = RandomRange(0, 3) + "," + RandomRange(0, 3) });
                                 break;
                             }
                     }
@@ -308,7 +308,7 @@ namespace AdventureEditor.RandomDungeonGenerators
                         {
                             refs += ", " + SingleTiles[i].ScriptRefs[j];
                         }
-                        mapObjectData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "ScriptRefs", Value = refs });
+                        mapObjectData.NameValues.Add(new System.Windows.NameValuePair() { Name = "ScriptRefs", Value = refs });
                     }
 
                     // include the dynamic script variables with the script refs
@@ -319,7 +319,7 @@ namespace AdventureEditor.RandomDungeonGenerators
 
                         for (int j = 0; j < SingleTiles[i].DynamicVariables.Count; j++)
                         {
-                            scriptDynamicVariableData.NameValues.Add(new DarkQuestSilverlight.XmlNameValuePair(SingleTiles[i].DynamicVariables[j].Name, SingleTiles[i].DynamicVariables[j].Value));
+                            scriptDynamicVariableData.NameValues.Add(new System.Windows.NameValuePair(SingleTiles[i].DynamicVariables[j].Name, SingleTiles[i].DynamicVariables[j].Value));
                         }
                         mapObjectData.Children.Add(scriptDynamicVariableData);
                     }
@@ -1128,8 +1128,8 @@ namespace AdventureEditor.RandomDungeonGenerators
                                     {
                                         data[d].ScriptRefs = new List<string>();
                                         data[d].ScriptRefs.Add("OpenDoorByTrigger");
-                                        data[d].DynamicVariables = new List<DarkQuestSilverlight.XmlNameValuePair>();
-                                        data[d].DynamicVariables.Add(new DarkQuestSilverlight.XmlNameValuePair() { Name = "triggerDoorName", Value = doorTarget.Name });
+                                        data[d].DynamicVariables = new List<System.Windows.NameValuePair>();
+                                        data[d].DynamicVariables.Add(new System.Windows.NameValuePair() { Name = "triggerDoorName", Value = doorTarget.Name });
                                     }
                                 }
                             }

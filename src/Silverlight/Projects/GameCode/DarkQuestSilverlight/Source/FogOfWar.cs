@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;
 using XNAClient;
 using DarkQuestSilverlight;
+using Vector2 = Microsoft.Xna.Framework.Vector2;
 
 namespace XNAClient
 {

@@ -1,0 +1,14 @@
+namespace System.Windows.Controls
+{
+    public struct FontWeight
+    {
+    }
+
+    public struct FontStyle
+    {
+    }
+
+    public struct FontStretch
+    {
+    }
+}

@@ -12,6 +12,8 @@ namespace DarkQuestSilverlight
     public static class AppData
     {
         public static HardwareSettings SettingsId = HardwareSettings.PC;
+        [System.ThreadStatic]
+        public static ThreadId CurrentThreadId;
         public static TemplateMonster Templates;
         public static bool IsViewingMap;
         public static List<MapObject> MonstersAIQueue = new List<MapObject>();

@@ -38,12 +38,12 @@ namespace XNAClient
                 //hides the grid cell if spells etc are being used
                 bool allowedtoScroll = hud.MapControl.IsAllowedtoMapScroll();
 
-                if (AppData.Session.State == InGameStateId.Gameplay && gamePad.IsButtonPressedOnce(Buttons.Y))
+                if (AppData.Session.State == InGameStateId.None && gamePad.IsButtonPressedOnce(Buttons.Y))
                 {
                     AppFunctionsManager.EndofTurn(0f);
                 }
 
-                if (AppData.Session.State == InGameStateId.Gameplay && gamePad.IsButtonPressedOnce(Buttons.X))
+                if (AppData.Session.State == InGameStateId.None && gamePad.IsButtonPressedOnce(Buttons.X))
                 {
                     if (AppData.Session.HeroTurnRef.Items.Count > 0)
                     {
@@ -187,7 +187,7 @@ namespace XNAClient
 
                         if (AppData.Settings.IsEnabled(GameSettingsOptionId.AutoCamera))
                         {
-                            if (AppData.Session.State == InGameStateId.Gameplay)
+                            if (AppData.Session.State == InGameStateId.None)
                             {
                                 if (AppData.Session.HeroTurnRef != null)
                                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Windows;
-using System.Windows.Resources;
 using Microsoft.Xna.Framework;
 
 namespace DarkQuestSilverlight
@@ -746,7 +745,7 @@ namespace DarkQuestSilverlight
         /// <param name="ignoreBacktrack">Ignore the backtrack feature</param>
         public static void CharacterHasMadeHisMove(MapObject hero, int actionPointsCost, bool ignoreBacktrack)
         {
-            if (AppData.Session.State != InGameStateId.PresentationPhase)
+            if (AppData.Session.State != InGameStateId.None)
             {
                 return;
             }
@@ -1539,9 +1538,9 @@ namespace DarkQuestSilverlight
         {
             if (unit.IsDead == true)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromAttackingMoving] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.All] > 0)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromMoving] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.Movement] > 0)
                 return false;
             if (unit.CharacterType == CharacterTypeId.Monster && unit.IsMonsterAwake == false)
                 return false;
@@ -1556,9 +1555,9 @@ namespace DarkQuestSilverlight
         {
             if (unit.IsDead == true)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromAttackingMoving] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.All] > 0)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromAttacking] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.Attacking] > 0)
                 return false;
             return true;
         }
@@ -1571,9 +1570,9 @@ namespace DarkQuestSilverlight
         {
             if (unit.IsDead == true)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromAttackingMoving] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.All] > 0)
                 return false;
-            if (unit.SelfRestrictions[(int)SelfRestrictionId.RestrictedFromSpellCasting] > 0)
+            if (unit.SelfRestrictions[(int)SelfRestrictionId.CastSpells] > 0)
                 return false;
             return true;
         }
@@ -2415,7 +2414,7 @@ namespace DarkQuestSilverlight
                         {
                             if (list[k].Layer == item.Layer)
                             {
-                                AppFunctionsManager.DestroyMapObject(list[k]);
+                                AppFunctionsManager.DestroyMapObject(list[k], null);
                             }
                         }
                     }
@@ -4768,7 +4767,7 @@ namespace DarkQuestSilverlight
 
             AppData.Templates.SetTemplateValuesOnObject(map, xmlMap);
 
-            if (map.MapGenerationAlgorithm == MapGenerationAlgorithmId.UseRectangleDefinedRooms)
+            if (map.MapGenerationAlgorithm == MapGenerationAlgorithmId.Manual)
             {
                 CreateGameObjectFromXml(xmlMap, map, null, null, 0);
             }

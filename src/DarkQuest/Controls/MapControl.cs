@@ -530,7 +530,7 @@ namespace DarkQuestSilverlight.Controls
             {
                 for (int i = 0; i < objects.Count; i++)
                 {
-                    if (!objects[i].IsHidden && objects[i].Type == MapObjectType.Character && objects[i].CharacterType == CharacterTypeId.DungeonMonster
+                    if (!objects[i].IsHidden && objects[i].Type == MapObjectType.Character && objects[i].CharacterType == CharacterTypeId.Monster
                         && !objects[i].IsDead)
                     {
                         mapObject = objects[i];
@@ -678,7 +678,7 @@ namespace DarkQuestSilverlight.Controls
             {
                 for (int i = 0; i < objects.Count; i++)
                 {
-                    if (!objects[i].IsHidden && objects[i].Type == MapObjectType.Generic
+                    if (!objects[i].IsHidden && objects[i].Type == MapObjectType.Decoration
                         && objects[i].Id != "DungeonStairsEntrance")
                     {
                         mapObject = objects[i];

@@ -454,7 +454,7 @@ namespace DarkQuestSilverlight
         public bool FindEmptySlotForEquipableItem(MapObject character, ItemComponent item, out int slotIndex)
         {
             slotIndex = 0;
-            if (item.Type == ItemType.None)
+            if (item.Type == ItemType.Equipment)
             {
                 for (int i = 0; i < 5; i++)
                 {
@@ -488,7 +488,7 @@ namespace DarkQuestSilverlight
                 if (FindEmptySlotForEquipableItem(mapObject, component, out slotIndex))
                 {
                     //equipable to inventory slot
-                    if (component.Type == ItemType.None)
+                    if (component.Type == ItemType.Equipment)
                     {
                         holder.Slot = EquipedSlot.Equipment;
                     }
@@ -1130,7 +1130,7 @@ namespace DarkQuestSilverlight
                     GridCell final2 = new GridCell(0,0);
                     for (int i = 0; i < positionChoices.Count; i++)
                     {
-                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, positionChoices[i], mapObject.Position, false, mapObject.MovesRemaining, false, true, out final);
+                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, positionChoices[i], mapObject.Position, false, mapObject.MovesRemaining, false, true, out final, false);
                         if (result == FunctionResultId.Succesfull)
                         {
                             found = true;
@@ -1144,7 +1144,7 @@ namespace DarkQuestSilverlight
                     positionChoices.Remove(final2);
                     if (len != float.MaxValue)
                     {
-                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, final2, mapObject.Position, false, mapObject.MovesRemaining, false, true, out final);
+                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, final2, mapObject.Position, false, mapObject.MovesRemaining, false, true, out final, false);
                         if (result == FunctionResultId.Succesfull)
                         {
                             found = true;
@@ -1154,7 +1154,7 @@ namespace DarkQuestSilverlight
                     if (!found)
                     {
                         //we need to make sure to find a path that is short enough to be able to handle it with all remaining move points from hero
-                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, position, mapObject.Position, false, mapObject.MovesRemaining, true, out final);
+                        result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, position, mapObject.Position, false, mapObject.MovesRemaining, true, out final, false);
                         GridCell final3 = new GridCell(0, 0);
                         if (result == FunctionResultId.Succesfull)
                         {
@@ -1180,7 +1180,7 @@ namespace DarkQuestSilverlight
                                     {
                                         for (int x = 0; x < temp[i].Size.X; x++)
                                         {
-                                            result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, temp[i].Position + new GridCell(x, y), mapObject.Position, false, mapObject.MovesRemaining, false, true, out final);
+                                            result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, temp[i].Position + new GridCell(x, y), mapObject.Position, false, mapObject.MovesRemaining, false, true, out final, false);
                                             if (result == FunctionResultId.Succesfull)
                                             {
                                                 //if we found a path between tiles, we will set this point to be the position and pass it to the movement path
@@ -1218,7 +1218,7 @@ namespace DarkQuestSilverlight
                         {
                             //we need to make sure to find a path that is short enough to be able to handle it with all remaining move points from hero
                             List<PathFinderNode> final5;
-                            result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, position, mapObject.Position, false, mapObject.MovesRemaining, true, true, out final5);
+                            result = AppSupportFunctions.FindAStarPathBetweenTiles(mapObject.MapAreaRef, mapObject, position, mapObject.Position, false, mapObject.MovesRemaining, true, true, out final5, false);
                             if (result == FunctionResultId.Succesfull)
                             {
                                 GridCell final6 = new GridCell(final5[final5.Count - 1].X + mapObject.MapAreaRef.X, final5[final5.Count - 1].Y + mapObject.MapAreaRef.Y);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -78,7 +77,7 @@ namespace DarkQuestSilverlight.Controls
         public ScaleAnimator StarScaleAnimator = new ScaleAnimator();
         public ScaleAnimator StarRewardScaleAnimator = new ScaleAnimator(8);
 
-        public SmoothSinusAnimatorMinusToPlus AnimatorLoop = new SmoothSinusAnimatorMinusToPlus(33, true);
+        public SmoothSinusAnimatorMinusToPlus AnimatorLoop = new SmoothSinusAnimatorMinusToPlus(33, true, 0);
         public SmoothSinusAnimatorMinusToPlus Animator = new SmoothSinusAnimatorMinusToPlus(180);
         public SmoothSinusAnimatorMinusToPlus VictoryDefeatAnimator = new SmoothSinusAnimatorMinusToPlus(180);
         public SmoothSinusAnimatorMinusToPlus VictoryDefeatMovementAnimator = new SmoothSinusAnimatorMinusToPlus(180);
@@ -140,14 +139,14 @@ namespace DarkQuestSilverlight.Controls
                 this.StackedEncylcopediaCanvas.Children[i].Visibility = Visibility.Collapsed;
             }
             this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Attack] = AppData.Templates.FindTemplate("Advice", "Attack");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Defend] = AppData.Templates.FindTemplate("Advice", "Defending");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Defending] = AppData.Templates.FindTemplate("Advice", "Defending");
             this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.EndofTurn] = AppData.Templates.FindTemplate("Advice", "EndofTurn");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.HealthPotion] = AppData.Templates.FindTemplate("Advice", "Health");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.MagicRole] = AppData.Templates.FindTemplate("Advice", "ResistingMagic");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.SkullFate] = AppData.Templates.FindTemplate("Advice", "SkullofFate");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.SkipTurn] = AppData.Templates.FindTemplate("Advice", "SkipTurn");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Strategy] = AppData.Templates.FindTemplate("Advice", "Strategy");
-            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.GameControls] = AppData.Templates.FindTemplate("Advice", "XboxControls");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Health] = AppData.Templates.FindTemplate("Advice", "Health");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.ResistingMagic] = AppData.Templates.FindTemplate("Advice", "ResistingMagic");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.SkullofFate] = AppData.Templates.FindTemplate("Advice", "SkullofFate");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.AdviceSkipTurn] = AppData.Templates.FindTemplate("Advice", "SkipTurn");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.AdviceStrategy] = AppData.Templates.FindTemplate("Advice", "Strategy");
+            this.DescriptionPerEncylopediaItem[(int)TutorialEncyclopediaId.Controls] = AppData.Templates.FindTemplate("Advice", "XboxControls");
             int j = 0;
             for (int i = 0; i < this.DescriptionPerEncylopediaItem.Length; i++)
             {
@@ -684,7 +683,7 @@ namespace DarkQuestSilverlight.Controls
                     return;
                 }
 
-                if (AppData.State == AppState.Game && ( AppData.Session.State == InGameStateId.Normal))
+                if (AppData.State == AppState.Game && ( AppData.Session.State == InGameStateId.None))
                 {
                     if (this.IsSelectingSpellTarget)
                     {
@@ -763,7 +762,7 @@ namespace DarkQuestSilverlight.Controls
                     }
                     else
                     {
-                        AppFunctionsManager.PerformActionOnTile(hero, this.MapControl.MouseGridPosition);
+                        AppFunctionsManager.PerformActionOnTile(hero, this.MapControl.MouseGridPosition, 0);
                         if (AppData.Session.SessionModeId == GameSessionModeId.Multiplayer)
                         {
                             AppData.NetworkScript.Writer.Begin(PacketId.OnPlayerIssuedCommand);
@@ -785,7 +784,7 @@ namespace DarkQuestSilverlight.Controls
             MapObject hero = AppData.Session.HeroTurnRef;
             ItemComponent item = itemHolder.Object.GetComponent<ItemComponent>();
             SpecialPowerComponent spell = itemHolder.Object.GetComponent<SpecialPowerComponent>();
-            if (AppData.Session.State == InGameStateId.Normal && hero != null)
+            if (AppData.Session.State == InGameStateId.None && hero != null)
             {
                 AppAudio.PlaySfx(SoundId.InterfaceClickNormal);
                 if (hero.ActionsRemaining <= 0)
@@ -825,7 +824,7 @@ namespace DarkQuestSilverlight.Controls
                         
                         ScriptComponent.CharacterTalk(hero, "Select a target!");
                     }
-                    else if (spell.Cast == SpellCastMethod.Instantaneous)
+                    else if (spell.Cast == SpellCastMethod.Instant)
                     {
                         if (AppData.Session.SessionModeId == GameSessionModeId.Multiplayer)
                         {
@@ -877,7 +876,7 @@ namespace DarkQuestSilverlight.Controls
             MapObject hero = AppData.Session.HeroTurnRef;
             if (sender == this.stoneHourglass)
             {
-                if (AppData.Session.State == InGameStateId.Normal)
+                if (AppData.Session.State == InGameStateId.None)
                 {
                     if (AppData.Session.SessionModeId == GameSessionModeId.Multiplayer)
                     {
@@ -1162,7 +1161,7 @@ namespace DarkQuestSilverlight.Controls
             }
             else if (key == UnityEngine.KeyCode.Space)
             {
-                this.MapControl.CenterToObject(AppData.Session.HeroTurnRef);
+                this.MapControl.CenterToObject(AppData.Session.HeroTurnRef, CenterAnimationId.Default);
             }
             else if (key == UnityEngine.KeyCode.F6)
             {
@@ -1196,7 +1195,7 @@ namespace DarkQuestSilverlight.Controls
             }
             else if (key == UnityEngine.KeyCode.S)
             {
-                if(AppData.Session.State == InGameStateId.Normal)
+                if(AppData.Session.State == InGameStateId.None)
                 {
                     AppFunctionsManager.EndofTurn(0);
                 }
@@ -1315,7 +1314,7 @@ namespace DarkQuestSilverlight.Controls
                             return;
                         }
                     }
-                    App.Singleton.MainPage.ShowTooltipFromGridPosition(this.MapControl.MouseGridPosition,AppData.Session.HeroTurnRef.MapAreaRef);
+                    App.Singleton.MainPage.ShowTooltipFromGridPosition(this.MapControl.MouseGridPosition,AppData.Session.HeroTurnRef.MapAreaRef, true);
                 }
             }
         }
@@ -1696,7 +1695,7 @@ namespace DarkQuestSilverlight.Controls
             MapObject objectToPointTo = this.FindBestTutorialMapObject();
 
 
-            if (AppData.Session.HeroTurnRef != null && AppData.Session.State == InGameStateId.Normal)
+            if (AppData.Session.HeroTurnRef != null && AppData.Session.State == InGameStateId.None)
             {
                 MapObject dwarfHero = null;
                 for (int i = 0; i < AppData.Session.HeroRefs.Count; i++)
@@ -2093,7 +2092,7 @@ namespace DarkQuestSilverlight.Controls
                 }
             }
             //Create Movement Path
-            if(!this.IsSelectingSpellTarget && AppData.Session.Data.ActiveMapObject != null && AppData.Session.Data.ActiveMapObject.ActionsRemaining > 0 && AppData.Session.Data.ActiveMapObject.CharacterType == CharacterTypeId.Hero && AppData.Session.State == InGameStateId.Normal)
+            if(!this.IsSelectingSpellTarget && AppData.Session.Data.ActiveMapObject != null && AppData.Session.Data.ActiveMapObject.ActionsRemaining > 0 && AppData.Session.Data.ActiveMapObject.CharacterType == CharacterTypeId.Hero && AppData.Session.State == InGameStateId.None)
             {
                 int movementRemaining = AppData.Session.Data.ActiveMapObject.MovesRemaining + AppData.Session.Data.ActiveMapObject.MovementPoolRemaining;
                 MapArea heroArea = AppData.Session.Data.ActiveMapObject.MapAreaRef;
@@ -2210,7 +2209,7 @@ namespace DarkQuestSilverlight.Controls
                     }
                     GridCell testedPos = this.ListOfCellsToTestForWalkablePath[this.ListOfCellsToTestForWalkablePath.Count - 1];
                     this.ListOfCellsToTestForWalkablePath.RemoveAt(this.ListOfCellsToTestForWalkablePath.Count - 1);
-                    List<CyroRix.PathFinderNode> outputPath = null;
+                    List<PathFinderNode> outputPath = null;
                     if (AppSupportFunctions.FindAStarPathBetweenTiles(AppData.Session.Data.ActiveMapObject.MapAreaRef, AppData.Session.Data.ActiveMapObject, AppData.Session.Data.ActiveMapObject.Position, testedPos, false, AppData.Session.Data.ActiveMapObject.MovesRemaining + AppData.Session.Data.ActiveMapObject.MovementPoolRemaining, false, out outputPath,true) == FunctionResultId.Succesfull)
                     {
                         tilesMovedOver++;

@@ -114,6 +114,7 @@ namespace DarkQuestSilverlight
 		public static void AsyncSaving()
 		{
 			Thread.CurrentThread.SetProcessorAffinity(3);
+			AppData.CurrentThreadId = ThreadId.Thread1;
 			while (true)
 			{
 				if (Map == null)

@@ -112,7 +112,7 @@ namespace System.Windows
 	}
 	
 
-    public class App
+    public class App : Application
     {
         public static App Singleton;
         public DarkQuestSilverlight.MainPage MainPage = new DarkQuestSilverlight.MainPage();

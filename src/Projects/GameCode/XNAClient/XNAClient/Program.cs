@@ -12,6 +12,7 @@ namespace XNAClient
 		{
 			using (Game1 game = new Game1())
 			{
+				game.Components.Add(new VirtualGamePad(game));
 				game.Run();
 			}
 		}

@@ -65,6 +65,7 @@ namespace DarkQuestSilverlight
             resultOutput = FunctionResultId.Unknown;
             AppData.Session = new GameSession();
             AppData.Session.Random = new Random((int)(DateTime.Now.Ticks & 0x7fffffff));
+            AppData.Session.LevelGeneratorRandom = new Random((int)(DateTime.Now.Ticks & 0x7fffffff));
             if (AppData.Checkpoint == null)
             {
                 AppData.Checkpoint = new CheckpointData();

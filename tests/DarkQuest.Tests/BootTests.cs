@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
 using DarkQuestSilverlight;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -48,6 +50,17 @@ namespace DarkQuest.Tests
             Frames(4);
             VirtualGamePad.Held = 0;
             Frames(4);
+        }
+
+        // Back to the main menu as "Quit" does (restores the menu state, calls AppFunctionsManager.LoadMainMenu).
+        public void QuitToMainMenu()
+        {
+            App.Singleton.MainPage.TurntoBlack(4);
+            PresentationData.State = PresentationStateId.FadeoutLoadMenu;
+            Grid blackScreen = (Grid)typeof(MainPage).GetField("BlackScreen", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App.Singleton.MainPage);
+            for (int i = 0; i < 900 && (PresentationData.State == PresentationStateId.FadeoutLoadMenu || blackScreen.Opacity > 0); i++)
+                Frames(1);
+            Frames(10);
         }
 
         // START signs in, the next START takes the controller and storage.

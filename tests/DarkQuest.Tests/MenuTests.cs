@@ -21,12 +21,7 @@ namespace DarkQuest.Tests
         {
             Fixture = fixture;
             Fixture.BootToMainMenu();
-            // Back to the main menu as "Quit" does (restores the menu state, calls AppFunctionsManager.LoadMainMenu).
-            App.Singleton.MainPage.TurntoBlack(4);
-            PresentationData.State = PresentationStateId.FadeoutLoadMenu;
-            for (int i = 0; i < 900 && (PresentationData.State == PresentationStateId.FadeoutLoadMenu || Field<Grid>(App.Singleton.MainPage, "BlackScreen").Opacity > 0); i++)
-                Fixture.Frames(1);
-            Fixture.Frames(10);
+            Fixture.QuitToMainMenu();
         }
 
         private static MainMenu Menu => Field<MainMenu>(App.Singleton.MainPage, "MainMenuControl");

@@ -60,8 +60,7 @@ namespace DarkQuest.Tests
         {
             Assert.True(Guide.IsTrialMode);
             SaveCheckpoint("checkpoint1.bin");
-            AppFunctionsManager.LoadMainMenu();
-            Fixture.Frames(30);
+            Fixture.QuitToMainMenu();
 
             Fixture.Press(Buttons.A); // Play
             Assert.Same(GamepadUICampaignMenu.Singleton, GamepadUI.ActiveUI);

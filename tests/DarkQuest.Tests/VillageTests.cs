@@ -113,6 +113,10 @@ namespace DarkQuest.Tests
             Assert.Equal(AppState.Game, AppData.State);
             Assert.NotNull(AppData.Session.Map);
             Assert.Equal("Reach the stairs at the bottom of the dungeon.", AppData.AdventureXml.GetValue("Objective"));
+
+            // Leave the generated map before its next frame (its hero is not placed yet: see issue 11's note).
+            AppFunctionsManager.LoadMainMenu();
+            Fixture.Frames(1);
         }
     }
 }

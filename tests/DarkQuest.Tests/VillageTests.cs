@@ -114,9 +114,13 @@ namespace DarkQuest.Tests
             Assert.NotNull(AppData.Session.Map);
             Assert.Equal("Reach the stairs at the bottom of the dungeon.", AppData.AdventureXml.GetValue("Objective"));
 
-            // Leave the generated map before its next frame (its hero is not placed yet: see issue 11's note).
-            AppFunctionsManager.LoadMainMenu();
-            Fixture.Frames(1);
+            Fixture.Frames(30);
+            MapObject hero = AppData.Session.HeroRefs[0];
+            Assert.NotNull(hero.MapAreaRef);
+            MapObject stairs = hero.MapAreaRef.MapObjects.Find(o => o.Type == MapObjectType.Stairs);
+            Assert.Equal(FunctionResultId.Succesfull, AppSupportFunctions.FindAStarPathBetweenTiles(hero.MapAreaRef, hero, hero.Position, stairs.Position,
+                false, 1000, true, true, out _, false, true));
+            Fixture.QuitToMainMenu(); // the next test's fresh session must not meet this map's frames
         }
     }
 }

@@ -508,6 +508,7 @@ namespace DarkQuestSilverlight.Controls
 
         void MapControl_MouseMove(object sender, MouseEventArgs e)
         {
+            MouseGridPosition = AppHelpers.FindMapGridpointFromMouse(new Vector2XNA(e.X, e.Y) * Application.Current.ScaleFactorReverse, MapScrolling, new Vector2XNA(1, 1));
         }
 
         public void OnAppKeyDown(UnityEngine.KeyCode key)

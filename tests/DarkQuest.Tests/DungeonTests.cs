@@ -100,12 +100,19 @@ namespace DarkQuest.Tests
         }
 
         [Fact]
-        public void EndingTheTurnTurnsTheHourglass()
+        public void EndingTheTurnTurnsTheHourglassAndTheWokenGoblinAttacks()
         {
-            int turn = AppData.Session.Turn;
-            Fixture.Press(Buttons.Y);
-            RunUntil(() => Idle() && AppData.Session.Turn != turn);
-            Assert.Equal(turn + 1, AppData.Session.Turn);
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, new GridCell(11, 4)));
+            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            int life = Hero.Health;
+            for (int i = 0; i < 10 && Hero.Health == life; i++)
+            {
+                int turn = AppData.Session.Turn;
+                Fixture.Press(Buttons.Y);
+                RunUntil(() => Idle() && AppData.Session.Turn != turn);
+                Assert.Equal(turn + 1, AppData.Session.Turn);
+            }
+            Assert.True(Hero.Health < life);
         }
 
         [Fact]

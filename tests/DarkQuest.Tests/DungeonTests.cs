@@ -89,6 +89,25 @@ namespace DarkQuest.Tests
         }
 
         [Fact]
+        public void TheChestDropsItsCoinsAndStarAndTheSpearTrapStopsTheWalk()
+        {
+            MapObject chest = Named("Chest1");
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, chest.Position + new GridCell(-1, 0)));
+            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            ActOn(chest.Position);
+            Assert.True(chest.IsOpen);
+            Assert.Contains(Hero.MapAreaRef.MapObjects, o => o.Id == "GoldCoins" && o.Position.X >= 12);
+            Assert.Contains(Hero.MapAreaRef.MapObjects, o => o.Id == "StarReward");
+
+            MapObject trap = Named("Trap1");
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, trap.Position + new GridCell(-1, 0)));
+            AppData.Session.Random = new Random(1); // the spear's roll hits
+            int life = Hero.Health;
+            ActOn(trap.Position + new GridCell(2, 0));
+            Assert.Equal((trap.Position, life - 1, false), (Hero.Position, Hero.Health, trap.IsHidden));
+        }
+
+        [Fact]
         public void AttackingTheGoblinKillsIt()
         {
             MapObject goblin = Named("Goblin1");

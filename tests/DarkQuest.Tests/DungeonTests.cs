@@ -1,7 +1,9 @@
 using System;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using DarkQuestSilverlight;
+using DarkQuestSilverlight.Controls;
 using Microsoft.Xna.Framework.Input;
 using XNAClient;
 using Xunit;
@@ -52,6 +54,11 @@ namespace DarkQuest.Tests
             AppFunctionsManager.PerformActionOnTile(Hero, cell, 0);
             Fixture.Frames(2);
             RunUntil(Idle);
+        }
+
+        private static GameControl Hud
+        {
+            get { return (GameControl)typeof(MainPage).GetField("GameControl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App.Singleton.MainPage); }
         }
 
         private MapObject Named(string name)
@@ -143,6 +150,27 @@ namespace DarkQuest.Tests
             RunUntil(Idle);
             Assert.True(Hero.Health > 1);
             Assert.DoesNotContain(Hero.Items, item => item.Object.Id == "spellElixirLife");
+        }
+
+        [Fact]
+        public void ALightningBoltFromTheBeltKillsThePickedGoblin()
+        {
+            Hero.Items.Clear();
+            AppSupportFunctions.CreateHolderPower("spellLightingBolt", Hero); // as the magician sells it
+            MapObject goblin = Named("Goblin1");
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, goblin.Position + new GridCell(-3, 0)));
+            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            Fixture.Press(Buttons.LeftStick); // the camera on the hero
+            Fixture.Frames(60);
+
+            Fixture.Press(Buttons.X);
+            Fixture.Press(Buttons.A);
+            Assert.True(Hud.IsSelectingSpellTarget);
+            MapControl map = (MapControl)typeof(GameControl).GetField("MapControl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Hud);
+            map.MouseGridPosition = goblin.Position; // the cursor moved onto the goblin
+            Fixture.Press(Buttons.A);
+            RunUntil(() => Idle() && goblin.IsDead);
+            Assert.True(goblin.IsDead);
         }
 
         [Fact]

@@ -115,6 +115,14 @@ namespace DarkQuest.Tests
         }
 
         [Fact]
+        public void TheTeleporterStepsTheHeroBesideItsTwin()
+        {
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, new GridCell(1, 3)));
+            ActOn(Named("CellarTeleporter").Position);
+            Assert.Equal(Named("HallTeleporter").Position + new GridCell(0, 1), Hero.Position);
+        }
+
+        [Fact]
         public void AttackingTheGoblinKillsIt()
         {
             MapObject goblin = Named("Goblin1");

@@ -123,6 +123,37 @@ namespace DarkQuest.Tests
         }
 
         [Fact]
+        public void TheBookshelfIsSearchedOnce()
+        {
+            MapObject shelf = Named("Bookshelf1");
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, shelf.Position + new GridCell(-1, 0)));
+            ActOn(shelf.Position);
+            MapObject tile = null;
+            Assert.Equal((true, TileInteractionId.None), (shelf.HasSearched, AppSupportFunctions.DetermineInteractionTypeWithTile(Hero, shelf.Position, ref tile)));
+        }
+
+        [Fact]
+        public void TheWokenOrcMageShootsAtTheHero()
+        {
+            MapObject mage = Named("OrcMage1");
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, mage.Position + new GridCell(3, 0)));
+            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            int life = Hero.Health;
+            bool shot = false;
+            for (int i = 0; i < 8 && Hero.Health == life; i++)
+            {
+                int turn = AppData.Session.Turn;
+                AppFunctionsManager.EndofTurn(0);
+                RunUntil(() =>
+                {
+                    shot |= AppData.Session.State == InGameStateId.Projectiles;
+                    return Idle() && AppData.Session.Turn != turn;
+                });
+            }
+            Assert.True(shot && Hero.Health < life);
+        }
+
+        [Fact]
         public void AttackingTheGoblinKillsIt()
         {
             MapObject goblin = Named("Goblin1");

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using DarkQuestSilverlight;
@@ -58,7 +57,14 @@ namespace DarkQuest.Tests
 
         private static GameControl Hud
         {
-            get { return (GameControl)typeof(MainPage).GetField("GameControl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App.Singleton.MainPage); }
+            get { return VillageTests.Field<GameControl>(App.Singleton.MainPage, "GameControl"); }
+        }
+
+        // The hero set down on a cell, and what he sees from there discovered (monsters seen wake).
+        private void PlaceHeroInView(GridCell cell)
+        {
+            Assert.True(AppSupportFunctions.AlterPosition(Hero, cell));
+            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
         }
 
         private MapObject Named(string name)
@@ -99,8 +105,7 @@ namespace DarkQuest.Tests
         public void TheChestDropsItsCoinsAndStarAndTheSpearTrapStopsTheWalk()
         {
             MapObject chest = Named("Chest1");
-            Assert.True(AppSupportFunctions.AlterPosition(Hero, chest.Position + new GridCell(-1, 0)));
-            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            PlaceHeroInView(chest.Position + new GridCell(-1, 0));
             ActOn(chest.Position);
             Assert.True(chest.IsOpen);
             Assert.Contains(Hero.MapAreaRef.MapObjects, o => o.Id == "GoldCoins" && o.Position.X >= 12);
@@ -136,8 +141,7 @@ namespace DarkQuest.Tests
         public void TheWokenOrcMageShootsAtTheHero()
         {
             MapObject mage = Named("OrcMage1");
-            Assert.True(AppSupportFunctions.AlterPosition(Hero, mage.Position + new GridCell(3, 0)));
-            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            PlaceHeroInView(mage.Position + new GridCell(3, 0));
             int life = Hero.Health;
             bool shot = false;
             for (int i = 0; i < 8 && Hero.Health == life; i++)
@@ -157,8 +161,7 @@ namespace DarkQuest.Tests
         public void AttackingTheGoblinKillsIt()
         {
             MapObject goblin = Named("Goblin1");
-            Assert.True(AppSupportFunctions.AlterPosition(Hero, new GridCell(11, 4)));
-            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            PlaceHeroInView(new GridCell(11, 4));
             for (int i = 0; i < 10 && !goblin.IsDead; i++)
                 ActOn(goblin.Position);
             Assert.True(goblin.IsDead);
@@ -167,8 +170,7 @@ namespace DarkQuest.Tests
         [Fact]
         public void EndingTheTurnTurnsTheHourglassAndTheWokenGoblinAttacks()
         {
-            Assert.True(AppSupportFunctions.AlterPosition(Hero, new GridCell(11, 4)));
-            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            PlaceHeroInView(new GridCell(11, 4));
             int life = Hero.Health;
             for (int i = 0; i < 10 && Hero.Health == life; i++)
             {
@@ -197,15 +199,14 @@ namespace DarkQuest.Tests
             Hero.Items.Clear();
             AppSupportFunctions.CreateHolderPower("spellLightingBolt", Hero); // as the magician sells it
             MapObject goblin = Named("Goblin1");
-            Assert.True(AppSupportFunctions.AlterPosition(Hero, goblin.Position + new GridCell(-3, 0)));
-            AppFunctionsManager.ComputeHeroVisibility(Hero.MapAreaRef);
+            PlaceHeroInView(goblin.Position + new GridCell(-3, 0));
             Fixture.Press(Buttons.LeftStick); // the camera on the hero
             Fixture.Frames(60);
 
             Fixture.Press(Buttons.X);
             Fixture.Press(Buttons.A);
             Assert.True(Hud.IsSelectingSpellTarget);
-            MapControl map = (MapControl)typeof(GameControl).GetField("MapControl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Hud);
+            MapControl map = VillageTests.Field<MapControl>(Hud, "MapControl");
             map.MouseGridPosition = goblin.Position; // the cursor moved onto the goblin
             Fixture.Press(Buttons.A);
             RunUntil(() => Idle() && goblin.IsDead);

@@ -37,7 +37,7 @@ namespace DarkQuest.Tests
         }
 
         // A named element of a page (the generated fields are internal).
-        private static T Field<T>(object page, string name)
+        internal static T Field<T>(object page, string name)
         {
             return (T)page.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
         }

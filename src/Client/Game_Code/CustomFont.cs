@@ -120,7 +120,7 @@ namespace XNAClient
                 }
 
 
-                CharacterSizeData Data = CharacterSizes[(int)text[i]];
+                CharacterSizeData Data = (text[i] < CharacterSizes.Length ? CharacterSizes[(int)text[i]] : null) ?? CharacterSizes[(int)' '];
                 staticX += (Data.Width * CharacterWidthPercentSpaceFactor) + CharacterWidthFlatSpaceFactor;
             }
             if (Size.X < staticX) { Size.X = staticX; }
@@ -129,6 +129,7 @@ namespace XNAClient
         }
         static VertexPositionColorTexture[] Vertices = new VertexPositionColorTexture[2000];
         public void DrawString(StringBuilder text, float x, float y, Color color, float scale, float extraWidth, float extraHeight, object techniqueMaterial) {
+            if (Vertices.Length < text.Length * 6) { Vertices = new VertexPositionColorTexture[text.Length * 6]; }
             int Index = 0;
             float X2 = 0f;
             float Y2 = 0f;
@@ -140,7 +141,7 @@ namespace XNAClient
                     continue;
                 }
 
-                CharacterSizeData Data = CharacterSizes[(int)text[i]];
+                CharacterSizeData Data = (text[i] < CharacterSizes.Length ? CharacterSizes[(int)text[i]] : null) ?? CharacterSizes[(int)' '];
                 float TLeft = (float)(Data.Left) / (float)(Texture.Width);
                 float TTop = (float)(Data.Top) / (float)(Texture.Height);
                 float TRight = (float)(Data.Right) / (float)(Texture.Width);

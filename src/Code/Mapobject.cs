@@ -277,7 +277,7 @@ namespace DarkQuestSilverlight
             for (int index = 0; index < TemporaryStatEffects.Count; index++)
             {
                 if (TemporaryStatEffects[index].AttributeId == id &&
-                    TemporaryStatEffects[index].UsageId == TemporaryStatEffectUsageId.OnAttributeUsage)
+                    TemporaryStatEffects[index].UsageId == usageType)
                 {
                     TemporaryStatEffects[index].UsesRemaining--;
                     if (TemporaryStatEffects[index].UsesRemaining <= 0)

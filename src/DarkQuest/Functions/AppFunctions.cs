@@ -1485,7 +1485,7 @@ namespace DarkQuestSilverlight
 
                 for (int j = 0; j < itemsAtPosition.Count; j++)
                 {
-                    if (itemsAtPosition[j].Team != "Heroes")
+                    if (itemsAtPosition[j].Team == null || !itemsAtPosition[j].Team.StartsWith("Heroes"))
                     {
                         continue;
                     }
@@ -2073,7 +2073,7 @@ namespace DarkQuestSilverlight
                         XmlData xml = AppHelpers.LoadXmlFromPackagedContents("Content/Adventures/" + adventure);
 
                         bool playingSaved = false;
-                        if (CheckpointData.FileExistsOnDisk(AppData.Checkpoint.SaveFileName + "_state"))
+                        if (AppData.Checkpoint != null && CheckpointData.FileExistsOnDisk(AppData.Checkpoint.SaveFileName + "_state"))
                         {
                             //clear any duplicates heroes (since they are attached to map)
                             AppData.Session.HeroRefs.Clear();
@@ -2238,7 +2238,10 @@ namespace DarkQuestSilverlight
                             AppData.Session.TotalScore = 0;
                             AppData.Session.PartyGold = 0;
                         }
-                        AppData.Session.Turn = AppData.Checkpoint.Turn;
+                        if (AppData.Checkpoint != null)
+                        {
+                            AppData.Session.Turn = AppData.Checkpoint.Turn;
+                        }
                         string maxTurns = xml.GetValue("MaxTurns");
                         if (maxTurns != null)
                         {

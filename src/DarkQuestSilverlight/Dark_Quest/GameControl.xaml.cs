@@ -948,13 +948,19 @@ namespace DarkQuestSilverlight.Controls
                     PresentationData.State = PresentationStateId.FadeoutLoadMenu;
                     App.Singleton.MainPage.TurntoBlack(4f);
                     AppAudio.PlaySfx(SoundId.InterfaceClick);
-                    CheckpointData.DeleteFile(AppData.Checkpoint.SaveFileName + "_state");
+                    if (AppData.Checkpoint != null)
+                    {
+                        CheckpointData.DeleteFile(AppData.Checkpoint.SaveFileName + "_state");
+                    }
                 }
                 else if(sender == this.PlayAgainButton || sender == this.ReplayLevelButton)
                 {
                     AppAudio.PlaySfx(SoundId.InterfaceClick);
                     App.Singleton.MainPage.TurntoBlack(4f);
-                    CheckpointData.DeleteFile(AppData.Checkpoint.SaveFileName + "_state");
+                    if (AppData.Checkpoint != null)
+                    {
+                        CheckpointData.DeleteFile(AppData.Checkpoint.SaveFileName + "_state");
+                    }
                     if(sender == this.ReplayLevelButton)
                     {
                         PresentationData.State = PresentationStateId.FadeOutLoadGameReplay;

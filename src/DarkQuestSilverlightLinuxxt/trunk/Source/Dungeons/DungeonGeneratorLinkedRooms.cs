@@ -846,7 +846,7 @@ namespace AdventureEditor.RandomDungeonGenerators
 
             int ratio = Settings.AttachedRoomRatio;
             int totaTaltRooms = DarkQuestSilverlight.AppHelpers.Percent(AreaBoundingBoxes.Count, ratio);
-            for (int i = 0; i < totaTaltRooms; i++)
+            for (int i = 0; i < totaTaltRooms && copyOfAreaBoundingBoxes.Count > 0; i++)
             {
                 int indexBox = RandomRange(0, copyOfAreaBoundingBoxes.Count - 1);
                 RandomDungeonAreaBoundingBox boundingBox = copyOfAreaBoundingBoxes[indexBox];
@@ -1539,7 +1539,7 @@ namespace AdventureEditor.RandomDungeonGenerators
             }
 
             // exit room...
-            if (dungeonDepth == 0 && Settings.HasExitRoom)
+            if (dungeonDepth == 0 && Settings.HasExitRoom && !isAttachedRoom)
             {
                 if (entryConnectionPoint.Direction == DungeonGeneratorDirectionId.Top)
                 {

@@ -1369,7 +1369,10 @@ namespace XNAClient
                     return;
                 }
 
-                PresentatorHelpers.TextureCache.TryGetValue(itemBrush.ImageSource.UriSource.OriginalString, out imageSourceTexture);
+                if (!PresentatorHelpers.TextureCache.TryGetValue(itemBrush.ImageSource.UriSource.OriginalString, out imageSourceTexture))
+                {
+                    imageSourceTexture = WhiteTexture;
+                }
 
                 factorW = (float)itemBrush.TileOffsetX * (coordinates.Width / (float)imageSourceTexture.Width);
                 factorH = (float)itemBrush.TileOffsetY * (coordinates.Height / (float)imageSourceTexture.Height);

@@ -82,6 +82,7 @@ namespace CyroRix
                             LoopCounter += 1;
                             if (MaxLoopTimes != 0 && MaxLoopTimes ==  LoopCounter)
                             {
+                                LoopCounter = 0;
                                 State = StateId.WaitingAtMin;
                             }
 
@@ -112,6 +113,7 @@ namespace CyroRix
                             LoopCounter += 1;
                             if (MaxLoopTimes != 0 && MaxLoopTimes == LoopCounter)
                             {
+                                LoopCounter = 0;
                                 State = StateId.WaitingAtMax;
                             }
                         }

@@ -81,14 +81,28 @@ namespace AdventureEditor.RandomDungeonGenerators
                     List<RandomDungeonTileObject> tilesPerCell = null;
                     if (TilesPerCell.TryGetValue(cell, out tilesPerCell))
                     {
-                        tilesPerCell.Clear();
+                        for (int n = 0; n < tilesPerCell.Count; n++)
+                        {
+                            if (!objectsToDelete.Contains(tilesPerCell[n]))
+                                objectsToDelete.Add(tilesPerCell[n]);
+                        }
                     }
                 }
             }
 
             for (int n = 0; n < objectsToDelete.Count; n++)
             {
-                this.SingleTiles.Remove(objectsToDelete[n]);
+                RandomDungeonTileObject tile = objectsToDelete[n];
+                this.SingleTiles.Remove(tile);
+                for (int b = 0; b < tile.Height; b++)
+                {
+                    for (int a = 0; a < tile.Width; a++)
+                    {
+                        List<RandomDungeonTileObject> cellTiles = null;
+                        if (TilesPerCell.TryGetValue(new GridCell(tile.X + a, tile.Y + b), out cellTiles))
+                            cellTiles.Remove(tile);
+                    }
+                }
             }
 
         }

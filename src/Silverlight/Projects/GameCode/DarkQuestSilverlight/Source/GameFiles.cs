@@ -33,7 +33,7 @@ namespace DarkQuestSilverlight
 		public string[] StringVariables = new string[1];
 		public List<CheckpointExpansionPackHeroData> Heroes = new List<CheckpointExpansionPackHeroData>();
 
-		public CheckpointExpansionPackData(string saveFileName)
+		public CheckpointExpansionPackData(string saveFileName) : this()
 		{
 			SaveFileName = saveFileName;
 		}

@@ -267,7 +267,7 @@ namespace System.Windows
         {
             if ((int)key >= 48 && (int)key <= 57)
             {
-                return key.ToString().Remove(0, 1);
+                return ((int)key - (int)UnityEngine.KeyCode.Alpha0).ToString();
             }
             else
             {
@@ -277,7 +277,7 @@ namespace System.Windows
 
         public static bool IsValidInputCharacter(UnityEngine.KeyCode key)
         {
-            if ((int)key >= 48 && (int)key <= 48)
+            if (((int)key >= 48 && (int)key <= 57) || (key >= UnityEngine.KeyCode.A && key <= UnityEngine.KeyCode.Z))
             {
                 return true;
             }
@@ -481,7 +481,7 @@ namespace System.Windows
             }
             else if (text.StartsWith("{x:Null}"))
             {
-                return Color.FromArgb(255, 255, 255, 255);
+                return Color.FromArgb(0, 255, 255, 255);
             }
             else if (text.StartsWith("Null"))
             {

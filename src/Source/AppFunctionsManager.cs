@@ -485,12 +485,15 @@ namespace DarkQuestSilverlight
         public void RunEveryTimedInterval(GameCommand cmd, float timeInBetween)
         {
             cmd.Type = CommandType.RunAtIntervals;
+            cmd.IntervalTimeSeconds = timeInBetween;
             AppFunctionsManager.InternalAddCommand(cmd,false);
         }
 
         public void RunAtCountdownZero(GameCommand cmd, float time)
         {
             cmd.Type = CommandType.CountdownTimer;
+            cmd.IntervalTimeSeconds = time;
+            cmd.TimeLastStarted = App.Singleton.mTotalSecondsElapsed;
             AppFunctionsManager.InternalAddCommand(cmd, false);
         }
 
@@ -1389,7 +1392,7 @@ namespace DarkQuestSilverlight
             command.Variables.StringSlot1 = template;
             command.Variables.ObjectSlot2 = map;            
             command.Variables.GridCellSlot1 = position;
-            command.Variables.StringSlot1 = name;
+            command.Variables.StringSlot2 = name;
 
             AppFunctionsManager.InternalAddCommand(command,false);
 

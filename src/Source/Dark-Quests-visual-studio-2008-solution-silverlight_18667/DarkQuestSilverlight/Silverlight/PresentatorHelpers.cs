@@ -136,6 +136,8 @@ namespace DarkQuestSilverlight
             if (image.Source == null || oldSource.UriSource.OriginalString != path)
             {
                 BitmapImage newSource = LoadBitmap(path);
+                if (newSource == null)
+                    return;
 
                 image.Source = newSource;
                 image.ActualHeight = image.Height = newSource.PixelHeight;

@@ -67,6 +67,11 @@ namespace DarkQuestSilverlight
                 }
             }
 
+            if (function.Type == "Function" && function.GetValue("Id") == "RandomEntry")
+            {
+                return;
+            }
+
             for (int i = 0; i < function.Children.Count; i++)
             {
                 if (function.Children[i].Type == "Function" ||
@@ -1670,7 +1675,7 @@ namespace DarkQuestSilverlight
                 character.Health = maxHealth;
             }
 
-            if (character.Health < 0)
+            if (character.Health <= 0)
             {
                 AppSupportFunctions.KillCharacter(character, null);
             }

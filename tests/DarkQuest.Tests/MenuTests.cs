@@ -100,6 +100,20 @@ namespace DarkQuest.Tests
         }
 
         [Fact]
+        public void DownWhileTheSlotsAreStillHiddenKeepsTheMenu()
+        {
+            Menu.UpdateSlotMenu();
+            Select(0);
+            VirtualGamePad.Held = Buttons.A;
+            Fixture.Frames(2);
+            VirtualGamePad.Held = Buttons.DPadDown; // the slots have not slid in yet
+            Fixture.Frames(2);
+            VirtualGamePad.Held = 0;
+            Fixture.Frames(60);
+            Assert.Same(GamepadUICampaignMenu.Singleton, GamepadUI.ActiveUI);
+        }
+
+        [Fact]
         public void NewCampaignGoesThroughTheHeroIntroIntoTheGame()
         {
             DeleteSlot("checkpoint3.bin");

@@ -60,15 +60,15 @@ namespace DarkQuestSilverlight
 
         public bool IsInsideScreen(float screenWidth, float screenHeight, float transformedMapScrollingX, float transformedMapScrollingY)
         {
+            float minX = float.MaxValue, maxX = float.MinValue, minY = float.MaxValue, maxY = float.MinValue;
             for (int i = 0; i < this.DrawVertexPositions.Length; i++) {
-                if (DrawVertexPositions[i].X + transformedMapScrollingX >= 0 &&
-                    DrawVertexPositions[i].X + transformedMapScrollingX <= screenWidth &&
-                    DrawVertexPositions[i].Y + transformedMapScrollingY >= 0 &&
-                    DrawVertexPositions[i].Y + transformedMapScrollingY <= screenHeight)
-                    return true;
+                minX = Math.Min(minX, DrawVertexPositions[i].X + transformedMapScrollingX);
+                maxX = Math.Max(maxX, DrawVertexPositions[i].X + transformedMapScrollingX);
+                minY = Math.Min(minY, DrawVertexPositions[i].Y + transformedMapScrollingY);
+                maxY = Math.Max(maxY, DrawVertexPositions[i].Y + transformedMapScrollingY);
             }
 
-            return false;
+            return maxX >= 0 && minX <= screenWidth && maxY >= 0 && minY <= screenHeight;
         }
 
         public void CalculateFinalDrawCoordinates(float totalScaleFActor, float screenWidth, float screenHeight)

@@ -745,7 +745,7 @@ namespace DarkQuestSilverlight.Controls
 			}
 			else
 			{
-				if (Children != null && mapobject.Type != MapObjectType.Character)
+				if (Children != null && mapobject.Type != MapObjectType.Character && !DrawLayers[(int)mapobject.Layer].Contains(presentator))
 				{
 					for (int i = 0; i < Children.Length; i++)
 					{
@@ -804,14 +804,14 @@ namespace DarkQuestSilverlight.Controls
 			}
 			else
 			{
-				if (Children != null && mapobject.Type != MapObjectType.Character)
+				if (Children != null && mapobject.Type != MapObjectType.Character && !DrawLayers[(int)mapobject.Layer].Contains(presentator))
 				{
 					for (int i = 0; i < Children.Length; i++)
 					{
 						Children[i].SetDrawOrderAs(presentator, firstTrueOrLastFalse);
 					}
 				}
-				else
+				else if (mapobject.Type == MapObjectType.Character || DrawLayers[(int)mapobject.Layer].Contains(presentator))
 				{
 					if (mapobject.Layer == MapLayerId.Floor && mapobject.AtlasImage != null)
 					{

@@ -503,6 +503,9 @@ namespace DarkQuestSilverlight
 
                             SearchAndDisableSpellScripts(spell, spell.PerEventScripts[z], spell.TurnCreated, ref maxSpellDuration);
                         }
+
+                        if (maxSpellDuration > 0 && spell.TurnCreated + maxSpellDuration <= AppData.Session.Turn)
+                            removal.Add(spell);
                     }
 
 
@@ -2289,7 +2292,7 @@ namespace DarkQuestSilverlight
             {
                 App.Singleton.MainPage.GameControl.MapControl.PlayNewTextEffect(String.Format("Miss!"), attacker.Position);
             }
-            else if (main2Result <= shieldsResult)
+            else if (main2Result <= 0)
             {
                 App.Singleton.MainPage.GameControl.MapControl.PlayNewTextEffect(String.Format("Blocked!"), defender.Position);
             }
@@ -3080,7 +3083,7 @@ namespace DarkQuestSilverlight
                 {
                     MapObject mapObject = targets.MapArea.MapObjects[i];
                     if (mapObject.Type == MapObjectType.Character
-                        && AreFriends(mapObject, targets.MapArea.MapObjects[i])
+                        && AreFriends(mapObject, targets.Activator)
                         && mapObject.Position == targets.PointofInterest0)
                     {
                         return mapObject;
@@ -5501,8 +5504,8 @@ namespace DarkQuestSilverlight
             var sc = scriptOwner.GetComponent<ScriptComponent>();
             if (sc != null)
             {
-                sc.RaiseEvent(eventId);
                 sc.ClearValues(activator, activator.MapAreaRef);
+                sc.RaiseEvent(eventId);
             }
         }
 

@@ -2059,9 +2059,9 @@ namespace DarkQuestSilverlight
         /// <param name="defender">The target.</param>
         public static bool CanAttack(MapObject attacker, MapObject defender)
         {
-            bool foo = false;
-            bool foo3 = false;
-            return CanAttack(attacker, defender, ref foo3, ref foo);
+            bool hasRange = false;
+            bool hasSight = false;
+            return CanAttack(attacker, defender, ref hasSight, ref hasRange);
         }
 
 
@@ -2224,10 +2224,10 @@ namespace DarkQuestSilverlight
             var game = attacker.MapAreaRef.MapRef.GameRef;
             int attackerSkulls = RollAttackDice(attacker);
             attackerSkulls *= attackMultiplier;
-            int upliftAmount = ReceiveDamage(attacker, defender, attackerSkulls, attacker.DamageTypeFinal, true);
-            if (upliftAmount > 0)
+            int damageDealt = ReceiveDamage(attacker, defender, attackerSkulls, attacker.DamageTypeFinal, true);
+            if (damageDealt > 0)
             {
-                App.Singleton.MainPage.GameControl.MapControl.PlayNewTextEffect(string.Format("{0}!", upliftAmount), defender.Position);
+                App.Singleton.MainPage.GameControl.MapControl.PlayNewTextEffect(string.Format("{0}!", damageDealt), defender.Position);
             }
         }
 

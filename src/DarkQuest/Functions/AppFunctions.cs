@@ -2178,10 +2178,10 @@ namespace DarkQuestSilverlight
                         int stairsCount = 0;
                         for (int i = 0; i < AppData.Session.Map.Areas.Count; i++)
                         {
-                            MapArea areaTempo = AppData.Session.Map.Areas[i];
+                            MapArea area = AppData.Session.Map.Areas[i];
                             if (mapareaid != null && AppData.Session.Map.Areas[i].Id == mapareaid)
                             {
-                                areaToTransfer = areaTempo;
+                                areaToTransfer = area;
                                 break;
                             }
                         }
@@ -2809,9 +2809,9 @@ namespace DarkQuestSilverlight
                         {
                             blend3 = 1;
                         }
-                        float xxx = AppHelpers.Lerp(AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationStartPoint.X, AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationEndPoint.X, blend3);
-                        float yyy = AppHelpers.Lerp(AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationStartPoint.Y, AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationEndPoint.Y, blend3);
-                        hero2.SetVisualPositionFromGridPosition(xxx, yyy);
+                        float visualX = AppHelpers.Lerp(AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationStartPoint.X, AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationEndPoint.X, blend3);
+                        float visualY = AppHelpers.Lerp(AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationStartPoint.Y, AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationEndPoint.Y, blend3);
+                        hero2.SetVisualPositionFromGridPosition(visualX, visualY);
                         if (AppData.Session.Data.HeroesMovingThisTurn[i].MovementAnimationBlend >= 1.8f)
                         {
                             movingAnimation1 = true;
@@ -3332,15 +3332,15 @@ namespace DarkQuestSilverlight
                         else
                         {
                             //try to find a spot from which a hero can be attacked
-                            List<GridCell> trailOfAttraction = new List<GridCell>();
+                            List<GridCell> attackSpots = new List<GridCell>();
                             List<MapObject> targetHeroes = new List<MapObject>();
-                            AppSupportFunctions.FindBestSpotToAttackAHero(monster1, trailOfAttraction, targetHeroes);
+                            AppSupportFunctions.FindBestSpotToAttackAHero(monster1, attackSpots, targetHeroes);
                             List<GridCell> path66 = null;
                             List<PathFinderNode> pathNodes;
                             bool foundPath = false;
-                            for (int i = 0; i < trailOfAttraction.Count; i++)
+                            for (int i = 0; i < attackSpots.Count; i++)
                             {
-                                FunctionResultId result8 = AppSupportFunctions.FindAStarPathBetweenTiles(monster1.MapAreaRef, monster1, trailOfAttraction[i], monster1.Position, false, monster1.MovesRemaining, false, false, out pathNodes, false);
+                                FunctionResultId result8 = AppSupportFunctions.FindAStarPathBetweenTiles(monster1.MapAreaRef, monster1, attackSpots[i], monster1.Position, false, monster1.MovesRemaining, false, false, out pathNodes, false);
                                 if (result8 == FunctionResultId.Succesfull)
                                 {
                                     path66 = new List<GridCell>(pathNodes.Count);

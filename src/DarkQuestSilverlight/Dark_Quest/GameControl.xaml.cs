@@ -315,9 +315,9 @@ namespace DarkQuestSilverlight.Controls
                     {
                         TextBlock textBlock = ((TextBlock)((StackPanel)this.StackedEncylcopediaCanvas.Children[i]).Children[1]);
                         Grid innerGrid = ((Grid)((StackPanel)this.StackedEncylcopediaCanvas.Children[i]).Children[0]);
-                        TextBlock szdaf = (TextBlock)innerGrid.Children[0];
+                        TextBlock titleText = (TextBlock)innerGrid.Children[0];
                         textBlock.FontSize *= 1.3f;
-                        szdaf.FontSize *= 1.3f;
+                        titleText.FontSize *= 1.3f;
                         this.StackedEncylcopediaCanvas.Children[i].Left = 0;
                     }
                     this.OpenEncyclopediaIcon.Width *= iphoneScale;
@@ -413,9 +413,9 @@ namespace DarkQuestSilverlight.Controls
                     {
                         TextBlock textBlock = ((TextBlock)((StackPanel)this.StackedEncylcopediaCanvas.Children[i]).Children[1]);
                         Grid innerGrid = ((Grid)((StackPanel)this.StackedEncylcopediaCanvas.Children[i]).Children[0]);
-                        TextBlock szdaf = (TextBlock)innerGrid.Children[0];
+                        TextBlock titleText = (TextBlock)innerGrid.Children[0];
                         textBlock.FontSize *= 1.2f;
-                        szdaf.FontSize *= 1.2f;
+                        titleText.FontSize *= 1.2f;
                         this.StackedEncylcopediaCanvas.Children[i].Left = 20;
                     }
                 }
@@ -2836,12 +2836,12 @@ namespace DarkQuestSilverlight.Controls
         }
         private string GetAttributeText(AttributeId id, MapObject hero)
         {
-            int dofgd = AppSupportFunctions.GetAttributeValueFromMapObject(id, hero);
-            if (dofgd == 0)
+            int attributeValue = AppSupportFunctions.GetAttributeValueFromMapObject(id, hero);
+            if (attributeValue == 0)
             {
                 return "0";
             }
-            string final = dofgd.ToString();
+            string final = attributeValue.ToString();
             if (id == AttributeId.Attack)
             {
                 int added = AppSupportFunctions.GetAttributeValueFromMapObject(AttributeId.MinimumAttack, hero);

@@ -1036,10 +1036,10 @@ namespace XNAClient
                     if (presentator.IsHighlighted && presentator.Opacity >= 1.0f && !renderAswholeAtlas)
                     {
 
-                        int factorLoveKnotsAndBlitting = 2;
+                        int highlightExpand = 2;
 
-                        float expandX = factorLoveKnotsAndBlitting * (float)Application.Current.ScaleFactor;
-                        float expandY = factorLoveKnotsAndBlitting * (float)Application.Current.ScaleFactor;
+                        float expandX = highlightExpand * (float)Application.Current.ScaleFactor;
+                        float expandY = highlightExpand * (float)Application.Current.ScaleFactor;
 
                         float opacity = presentator.HighlightedColor.A * presentator.Opacity;
 

@@ -782,9 +782,9 @@ namespace DarkQuestSilverlight
 
             // Size the background based on the description length
             float upperBorder = ((Image)TooltipBackgroundGrid.Children[0]).Height;
-            float details = ((Image)TooltipBackgroundGrid.Children[1]).Height;
+            float middleHeight = ((Image)TooltipBackgroundGrid.Children[1]).Height;
 
-            int numToShow = (int)((infoContent.ScreenCoordinates.Height * Application.Current.ScaleFactorReverse) / details);
+            int numToShow = (int)((infoContent.ScreenCoordinates.Height * Application.Current.ScaleFactorReverse) / middleHeight);
 
             if (numToShow > TooltipBackgroundGrid.Children.Count - 2)
             {
@@ -793,12 +793,12 @@ namespace DarkQuestSilverlight
 
             for (int i = 0; i < numToShow; i++)
             {
-                ((Image)TooltipBackgroundGrid.Children[i + 1]).Margin = new Thickness(0, upperBorder + details * i, 0, 0);
+                ((Image)TooltipBackgroundGrid.Children[i + 1]).Margin = new Thickness(0, upperBorder + middleHeight * i, 0, 0);
                 TooltipBackgroundGrid.Children[i + 1].Visibility = Visibility.Visible;
             }
 
             TooltipBackgroundGrid.Children[TooltipBackgroundGrid.Children.Count - 1].Visibility = Visibility.Visible;
-            ((Image)TooltipBackgroundGrid.Children[TooltipBackgroundGrid.Children.Count - 1]).Margin = new Thickness(0, upperBorder + details * numToShow, 0, 0);
+            ((Image)TooltipBackgroundGrid.Children[TooltipBackgroundGrid.Children.Count - 1]).Margin = new Thickness(0, upperBorder + middleHeight * numToShow, 0, 0);
 
             Canvas.SetLeft(Tooltip, (TooltilPositionHotspot.X * Application.Current.ScaleFactorReverse) - Tooltip.Width / 2);
             Canvas.SetTop(Tooltip, (TooltilPositionHotspot.Y * Application.Current.ScaleFactorReverse) - Tooltip.ActualHeight * Application.Current.ScaleFactorReverse);
@@ -918,7 +918,7 @@ namespace DarkQuestSilverlight
 
                 DamageType attackType = mapObject.DamageType;
                 int attack = mapObject.Attack;
-                int damage = mapObject.Defense;
+                int defense = mapObject.Defense;
                 int hp = mapObject.Life;
                 int movement = mapObject.Movement;
                 int mind = mapObject.Mind;
@@ -951,10 +951,10 @@ namespace DarkQuestSilverlight
                 }
 
                 textBlock = DetailsInfo.Children[10] as TextBlock;
-                textBlock.Text = damage.ToString();
+                textBlock.Text = defense.ToString();
 
                 textBlock = DetailsInfo.Children[11] as TextBlock;
-                if (damage == 0)
+                if (defense == 0)
                 {
                     textBlock.Text = "None";
                 }

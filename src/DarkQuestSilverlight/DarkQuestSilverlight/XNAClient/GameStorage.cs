@@ -112,16 +112,16 @@ namespace XNAClient
 				{
 					if (MemoryVillage != null && fileName.EndsWith("_village"))
 					{
-                        using (MemoryStream abc = new MemoryStream(MemoryVillage))
+                        using (MemoryStream memoryStream = new MemoryStream(MemoryVillage))
                         {
-							checkPoint.LoadFromDisk(abc);
+							checkPoint.LoadFromDisk(memoryStream);
 						}
 					}
 					else if (MemorySave != null)
 					{
-                        using (MemoryStream abc = new MemoryStream(MemorySave))
+                        using (MemoryStream memoryStream = new MemoryStream(MemorySave))
                         {
-						    checkPoint.LoadFromDisk(abc);
+						    checkPoint.LoadFromDisk(memoryStream);
 					    }
 					}
 					else
@@ -201,20 +201,20 @@ namespace XNAClient
                         MemorySave = null;
                     if (fileName.EndsWith("_village"))
                     {
-                        using (MemoryStream abc = new MemoryStream())
+                        using (MemoryStream memoryStream = new MemoryStream())
                         {
                             checkPoint.SaveLiveDataToVariables();
-                            checkPoint.SaveToDisk(abc);
-                            MemoryVillage = abc.ToArray();
+                            checkPoint.SaveToDisk(memoryStream);
+                            MemoryVillage = memoryStream.ToArray();
                         }
                     }
                     else
                     {
-                        using (MemoryStream abc = new MemoryStream())
+                        using (MemoryStream memoryStream = new MemoryStream())
                         {
                             checkPoint.SaveLiveDataToVariables();
-                            checkPoint.SaveToDisk(abc);
-                            MemorySave = abc.ToArray();
+                            checkPoint.SaveToDisk(memoryStream);
+                            MemorySave = memoryStream.ToArray();
                         }
                     }
                 }

@@ -9,7 +9,7 @@ namespace DarkQuestSilverlight
 
         public void Update(float elapsedTime, float elapsedTimeStart)
         {
-            Timer -= (float)elapsedTime;
+            Timer -= elapsedTime;
             if (Timer <= 0f)
             {
                 IsUpdating = false;

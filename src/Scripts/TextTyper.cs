@@ -63,7 +63,7 @@ namespace DarkQuestSilverlight
         {
             if (mWaitToReadStarted)
             {
-                mWaitToReadTimer -= (float)elapsedTime;
+                mWaitToReadTimer -= elapsedTime;
                 if (mWaitToReadTimer <= 0)
                     IsCompleted = true;
                 return;
@@ -86,7 +86,7 @@ namespace DarkQuestSilverlight
                 {
                     mWaitToReadStarted = true;
                     appendWord = true;
-                    TimeFinished = (float)elapsedTimeStart;
+                    TimeFinished = elapsedTimeStart;
                 }
                 else
                 {
@@ -101,7 +101,7 @@ namespace DarkQuestSilverlight
                     if (CharacterIndex < TextToType.Length)
                         CurrentLine += TextToType[CharacterIndex];
                 }
-                LastTimeTyped = (float)elapsedTimeStart;
+                LastTimeTyped = elapsedTimeStart;
             }
         }
     }

@@ -638,11 +638,11 @@ namespace DarkQuestSilverlight.Controls
                         }
                         if (IsClickedHero)
                         {
-                             AppSupportFunctions.ChangeCharacterForPlayerDynamically((byte)clickedHeroIndex);
+                             AppSupportFunctions.ChangeCharacterForPlayerDynamically(clickedHeroIndex);
                              if (AppData.Session.SessionModeId == GameSessionModeId.Multiplayer)
                              {
                                  AppData.NetworkScript.Writer.Begin(PacketId.ChangeCharacter);
-                                 AppData.NetworkScript.Writer.Write((byte)clickedHeroIndex);
+                                 AppData.NetworkScript.Writer.Write(clickedHeroIndex);
                                  AppData.NetworkScript.Writer.End();
                                  AppData.NetworkScript.Send();
                              }
@@ -719,7 +719,7 @@ namespace DarkQuestSilverlight.Controls
                                         AppData.NetworkScript.Writer.Begin(PacketId.CastSpell);
                                         AppData.NetworkScript.Writer.Write(AppData.NetworkScript.MyPlayer.PlayerIndex);
                                         AppData.NetworkScript.Writer.Write(hero.UniqueNetworkUid);
-                                        AppData.NetworkScript.Writer.Write((byte)ItemIndex);
+                                        AppData.NetworkScript.Writer.Write(ItemIndex);
                                         AppData.NetworkScript.Writer.Write((byte)this.TargetGroupSelections.Count);
                                         for (int o = 0; o < this.TargetGroupSelections.Count; o++)
                                         {
@@ -840,7 +840,7 @@ namespace DarkQuestSilverlight.Controls
                             AppData.NetworkScript.Writer.Begin(PacketId.CastSpell);
                             AppData.NetworkScript.Writer.Write(AppData.NetworkScript.MyPlayer.PlayerIndex);
                             AppData.NetworkScript.Writer.Write(hero.UniqueNetworkUid);
-                            AppData.NetworkScript.Writer.Write((byte)ItemIndex);
+                            AppData.NetworkScript.Writer.Write(ItemIndex);
                             AppData.NetworkScript.Writer.Write((byte)0);
                             AppData.NetworkScript.Writer.Write(AppData.Session.Turn);
                             AppData.NetworkScript.Writer.End();

@@ -1038,18 +1038,18 @@ namespace XNAClient
 
                         int highlightExpand = 2;
 
-                        float expandX = highlightExpand * (float)Application.Current.ScaleFactor;
-                        float expandY = highlightExpand * (float)Application.Current.ScaleFactor;
+                        float expandX = highlightExpand * Application.Current.ScaleFactor;
+                        float expandY = highlightExpand * Application.Current.ScaleFactor;
 
                         float opacity = presentator.HighlightedColor.A * presentator.Opacity;
 
                         Color color = new Color((int)((byte)presentator.HighlightedColor.R), (int)((byte)presentator.HighlightedColor.G),
                                                 (int)((byte)presentator.HighlightedColor.B), (int)((byte)opacity));
                         this.DrawUserPrimitive(
-                                               (presentator).X * (float)Application.Current.ScaleFactor - expandX + this.RenderMapScrollingTransformedX,
-                                               (presentator).Y * (float)Application.Current.ScaleFactor - expandX + this.RenderMapScrollingTransformedY,
-                                               (presentator).Width * (float)Application.Current.ScaleFactor + expandX * 2,
-                                               (presentator).Height * (float)Application.Current.ScaleFactor + expandY * 2,
+                                               (presentator).X * Application.Current.ScaleFactor - expandX + this.RenderMapScrollingTransformedX,
+                                               (presentator).Y * Application.Current.ScaleFactor - expandX + this.RenderMapScrollingTransformedY,
+                                               (presentator).Width * Application.Current.ScaleFactor + expandX * 2,
+                                               (presentator).Height * Application.Current.ScaleFactor + expandY * 2,
                                                 (Texture2D)(presentator).TextureRef, color,
                                                 (presentator).RotationAngle, new Vector2((presentator).RotationCenterX, (presentator).RotationCenterY),
                                                 new Vector4(0, 0, 1, 1),
@@ -1450,10 +1450,10 @@ namespace XNAClient
                 cf.DrawString(text, x - 2, y - 2, new Color((int)((byte)highlightColor.R),
                     (int)((byte)highlightColor.G),
                     (int)((byte)highlightColor.B), (int)((byte)((float)((float)highlightColor.A / 255.0f) * color.A))),
-                                  (float)scale, 4, 4, this.quadRenderEffect.Techniques["OutlineGlow"]);
+                                  scale, 4, 4, this.quadRenderEffect.Techniques["OutlineGlow"]);
             }
 
-            cf.DrawString(text, x, y, color, (float)scale, 0, 0, null);
+            cf.DrawString(text, x, y, color, scale, 0, 0, null);
         }
 
         private void DrawUserPrimitive(float x, float y, float width, float height,

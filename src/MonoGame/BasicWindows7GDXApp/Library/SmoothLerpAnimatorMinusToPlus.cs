@@ -71,7 +71,7 @@ namespace CyroRix
                             Angle = 90f;
                             State = StateId.WaitingAtMax;
                         }
-                        LerpValue = (float)Angle / 90f;
+                        LerpValue = Angle / 90f;
                     } break;
 
             }

@@ -83,7 +83,7 @@ namespace DarkQuestSilverlight
 			IntVariables[(int)CheckpointExpansionPackDataIntId.AzkallorInterventions] = AppData.Session.Azkallor.TimesIntervened;
 			IntVariables[(int)CheckpointExpansionPackDataIntId.LuckyStarReward] = AppData.Session.LuckyStarsFound;
 			IntVariables[(int)CheckpointExpansionPackDataIntId.LevelScore] = AppData.Session.Score;
-			IntVariables[(int)CheckpointExpansionPackDataIntId.Gold] = (int)AppData.Session.PartyGold;
+			IntVariables[(int)CheckpointExpansionPackDataIntId.Gold] = AppData.Session.PartyGold;
 
 			Heroes.Clear();
 			for (int i = 0; i < AppData.Session.HeroRefs.Count; i++)
@@ -113,7 +113,7 @@ namespace DarkQuestSilverlight
 		{
 			using (System.IO.BinaryWriter writer = new System.IO.BinaryWriter(stream))
 			{
-				writer.Write((int)FileVersion);
+				writer.Write(FileVersion);
 
 				// Write heros
 				writer.Write((int)Heroes.Count);

@@ -2153,7 +2153,7 @@ namespace DarkQuestSilverlight
         {
             var game = attacker.MapAreaRef.MapRef.GameRef;
             int number = GetAttributeValueFromMapObject(AttributeId.Attack, attacker);
-            int rollResult = game.RollDice(number, attacker.AttackPower, 5);
+            int rollResult = game.RollDice(number, attacker.AttackPower, AppConstants.AttackDiceSides);
             rollResult += GetAttributeValueFromMapObject(AttributeId.MinimumAttack, attacker);
             attacker.UseTemporaryAttribute(AttributeId.Attack, TemporaryStatEffectUsageId.OnAttributeUsage);
 
@@ -2173,12 +2173,12 @@ namespace DarkQuestSilverlight
             switch (damageType)
             {
                 case DamageType.Physical:
-                    rollResult = defender.MapAreaRef.MapRef.GameRef.RollDice(GetAttributeValueFromMapObject(AttributeId.Defense, defender), defender.DefensePower, 5);
+                    rollResult = defender.MapAreaRef.MapRef.GameRef.RollDice(GetAttributeValueFromMapObject(AttributeId.Defense, defender), defender.DefensePower, AppConstants.DefenceDiceSides);
                     rollResult += GetAttributeValueFromMapObject(AttributeId.MinimumDefense, defender);
                     defender.UseTemporaryAttribute(AttributeId.Defense, TemporaryStatEffectUsageId.OnAttributeUsage);
                     break;
                 case DamageType.Magical:
-                    if (game.RollBooleanDice(GetAttributeValueFromMapObject(AttributeId.Mind, defender), 10))
+                    if (game.RollBooleanDice(GetAttributeValueFromMapObject(AttributeId.Mind, defender), AppConstants.MagicResistanceDiceSides))
                     {
                         rollResult = 1;
                     }
@@ -2302,7 +2302,7 @@ namespace DarkQuestSilverlight
                 if (defender.Health <= 0)
                 {
                     defender.Health = 0;
-                    int saveDeath = defender.MapAreaRef.MapRef.GameRef.RollDice(GetAttributeValueFromMapObject(AttributeId.SaveVsDeath, defender), 1, 16);
+                    int saveDeath = defender.MapAreaRef.MapRef.GameRef.RollDice(GetAttributeValueFromMapObject(AttributeId.SaveVsDeath, defender), 1, AppConstants.SaveVsDeathDiceSides);
 
                     if (saveDeath > 0)
                     {
@@ -2626,7 +2626,7 @@ namespace DarkQuestSilverlight
                 if (pw != null && character.Items[i].Object.Id == id &&
                     character.Items[i].Slot == EquipedSlot.Belt)
                 {
-                    if (character.Items[i].Stack >= 9)
+                    if (character.Items[i].Stack >= AppConstants.MaxStackPerPower)
                     {
                         return null;
                     }

@@ -1561,7 +1561,7 @@ namespace DarkQuestSilverlight
             ItemHolder createdItemHolder = AppSupportFunctions.CreateHolderPower(item.Id, mapObject);
             if (createdItemHolder != null && item.GetComponent<SpecialPowerComponent>().IsBulk)
             {
-                createdItemHolder.Stack = 9;
+                createdItemHolder.Stack = AppConstants.MaxStackPerPower;
             }
             if (item.Id == "spellDetectTraps")
             {

@@ -937,7 +937,7 @@ namespace DarkQuestSilverlight
                 }
                 else
                 {
-                    textBlock.Text = weaponPower.ToString() + "/" + 5.ToString();
+                    textBlock.Text = weaponPower.ToString() + "/" + AppConstants.AttackDiceSides.ToString();
                 }
 
                 textBlock = DetailsInfo.Children[9] as TextBlock;
@@ -947,7 +947,7 @@ namespace DarkQuestSilverlight
                 }
                 else
                 {
-                    textBlock.Text = mind.ToString() + "/" + 10.ToString();
+                    textBlock.Text = mind.ToString() + "/" + AppConstants.MagicResistanceDiceSides.ToString();
                 }
 
                 textBlock = DetailsInfo.Children[10] as TextBlock;
@@ -960,7 +960,7 @@ namespace DarkQuestSilverlight
                 }
                 else
                 {
-                    textBlock.Text = wardPower.ToString() + "/" + 5.ToString();
+                    textBlock.Text = wardPower.ToString() + "/" + AppConstants.DefenceDiceSides.ToString();
                 }
 
                 textBlock = DetailsInfo.Children[12] as TextBlock;

@@ -384,7 +384,7 @@ public int HeroIndexShoping = 0;
 
                         if (gameObject.GetComponent<DarkQuestSilverlight.SpecialPowerComponent>().IsBulk)
                         {
-                            if (AppData.Session.HeroRefs[HeroIndexShoping].Items[i].Stack == 9)
+                            if (AppData.Session.HeroRefs[HeroIndexShoping].Items[i].Stack == AppConstants.MaxStackPerPower)
                             {
                                 itemName.Text += " (FULL)";
                                 itemGold.Text = gameObject.GetComponent<DarkQuestSilverlight.SpecialPowerComponent>().Gold.ToString();
@@ -392,7 +392,7 @@ public int HeroIndexShoping = 0;
                             else
                             {
                                 itemName.Text += " (x" + AppData.Session.HeroRefs[HeroIndexShoping].Items[i].Stack + ")";
-                                var goldAmmount = (gameObject.GetComponent<DarkQuestSilverlight.SpecialPowerComponent>().Gold / 9) * AppData.Session.HeroRefs[HeroIndexShoping].Items[i].Stack;
+                                var goldAmmount = (gameObject.GetComponent<DarkQuestSilverlight.SpecialPowerComponent>().Gold / AppConstants.MaxStackPerPower) * AppData.Session.HeroRefs[HeroIndexShoping].Items[i].Stack;
                                 itemGold.Text = (goldAmmount).ToString();
                             }
                         }

@@ -2231,16 +2231,13 @@ namespace DarkQuestSilverlight
                             AppData.Session.Azkallor.TimesIntervened = AppData.Checkpoint.IntVariables[1];
                             AppData.Session.LuckyStarsFound = AppData.Checkpoint.IntVariables[0];
                             AppData.Session.Score = AppData.Checkpoint.IntVariables[2];
+                            AppData.Session.Turn = AppData.Checkpoint.Turn;
                         }
                         else
                         {
                             AppData.Session.Score = 0;
                             AppData.Session.TotalScore = 0;
                             AppData.Session.PartyGold = 0;
-                        }
-                        if (AppData.Checkpoint != null)
-                        {
-                            AppData.Session.Turn = AppData.Checkpoint.Turn;
                         }
                         string maxTurns = xml.GetValue("MaxTurns");
                         if (maxTurns != null)

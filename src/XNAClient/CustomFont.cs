@@ -106,6 +106,12 @@ namespace XNAClient
             CharacterSizes[character].Width += leftModifier;
         }
 
+        // Characters the font has no glyph for take the space's size.
+        private CharacterSizeData GetCharacterSize(char character) {
+            CharacterSizeData Data = character < CharacterSizes.Length ? CharacterSizes[character] : null;
+            return Data ?? CharacterSizes[(int)' '];
+        }
+
         public DarkQuestSilverlight.Vector2 MeasureString(StringBuilder text) {
             DarkQuestSilverlight.Vector2 Size = new DarkQuestSilverlight.Vector2(0f, 0f);
             float staticX = 0f;
@@ -120,7 +126,7 @@ namespace XNAClient
                 }
 
 
-                CharacterSizeData Data = (text[i] < CharacterSizes.Length ? CharacterSizes[(int)text[i]] : null) ?? CharacterSizes[(int)' '];
+                CharacterSizeData Data = GetCharacterSize(text[i]);
                 staticX += (Data.Width * CharacterWidthPercentSpaceFactor) + CharacterWidthFlatSpaceFactor;
             }
             if (Size.X < staticX) { Size.X = staticX; }
@@ -141,7 +147,7 @@ namespace XNAClient
                     continue;
                 }
 
-                CharacterSizeData Data = (text[i] < CharacterSizes.Length ? CharacterSizes[(int)text[i]] : null) ?? CharacterSizes[(int)' '];
+                CharacterSizeData Data = GetCharacterSize(text[i]);
                 float TLeft = (float)(Data.Left) / (float)(Texture.Width);
                 float TTop = (float)(Data.Top) / (float)(Texture.Height);
                 float TRight = (float)(Data.Right) / (float)(Texture.Width);

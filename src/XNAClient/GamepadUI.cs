@@ -54,7 +54,7 @@ namespace XNAClient
                 GamePadSelectedIndex = Math.Max(0, Elements.Count - 1);
 
             //ignore elements marked as hidden so the hidden element isnt used on those cutscene scenarios...
-            if (Elements.Count > 0 && Elements.Any(e => e.IsVisible()))
+            if (Elements.Any(e => e.IsVisible()))
             {
                 if (Elements[GamePadSelectedIndex].IsVisible() == false)
                 {
@@ -76,7 +76,7 @@ namespace XNAClient
                 GamePadSelectedIndex = 0;
 
             //ignore elements marked as hidden so the hidden element isnt used on those cutscene scenarios...
-            if (Elements.Count > 0 && Elements.Any(e => e.IsVisible()))
+            if (Elements.Any(e => e.IsVisible()))
             {
                 if (Elements[GamePadSelectedIndex].IsVisible() == false)
                 {

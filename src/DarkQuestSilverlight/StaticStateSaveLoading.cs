@@ -183,6 +183,10 @@ namespace DarkQuestSilverlight
 
 			for (int a = 0; a < map.Areas.Count; ++a)
 			{
+				if (a > 0)
+				{
+					staticObjectBuilder.Append(GCStaticAreaSeparator);
+				}
 				for (int o = 0; o < map.Areas[a].MapObjects.Count; ++o)
 				{
 					MapObject mapObject = map.Areas[a].MapObjects[o];
@@ -440,6 +444,7 @@ namespace DarkQuestSilverlight
 			HelperWriteXmlClose(false, "MapObject");
 		}
 
+		static char GCStaticAreaSeparator = '\0';
 		static string GCHelperEqualsDiv = "=\"";
 		static string GCHelperComma = ", ";
 		static string GCHelperDiv = "\" ";
@@ -576,6 +581,8 @@ namespace DarkQuestSilverlight
 								StringBuilder stateDataBuilder = new StringBuilder(dataChars.Length + staticDataChars.Length);
 								stateDataBuilder.Append(dataChars);
 
+								string[] staticAreaStrings = new string(staticDataChars).Split(GCStaticAreaSeparator);
+								int staticAreaIndex = 0;
 								string searchString = "<MapObjects >";
 								for (int d = 0; d < stateDataBuilder.Length - searchString.Length; ++d)
 								{
@@ -590,8 +597,12 @@ namespace DarkQuestSilverlight
 									}
 									if (bFound == true)
 									{
-										stateDataBuilder.Insert(d + searchString.Length, staticDataChars);
-										break;
+										stateDataBuilder.Insert(d + searchString.Length, staticAreaStrings[staticAreaIndex]);
+										++staticAreaIndex;
+										if (staticAreaIndex == staticAreaStrings.Length)
+										{
+											break;
+										}
 									}
 								}
 

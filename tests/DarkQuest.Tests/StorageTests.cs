@@ -1,3 +1,7 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using DarkQuestSilverlight;
@@ -53,6 +57,28 @@ namespace DarkQuest.Tests
             CheckpointHeroData hero = Assert.Single(read.Heroes);
             Assert.Equal(("Barbarian", 3), (hero.Id, hero.Health));
             Assert.Contains(hero.Items, item => item.Id == "spellElixirLife" && item.Slot == EquipedSlot.Belt);
+        }
+
+        [Fact]
+        public void ASavedMapStateLoadsEachAreaWithItsOwnWalls()
+        {
+            string xml = "<Map MapGenerationAlgorithm=\"Manual\"><Area Id=\"West\"><MapObject Id=\"DungeonWall\" Position=\"0,0\" /><MapObject Id=\"DungeonWall\" Position=\"1,0\" /></Area>" +
+                "<Area Id=\"East\"><MapObject Id=\"DungeonWall\" Position=\"5,5\" /><MapObject Id=\"DungeonWall\" Position=\"7,6\" /></Area></Map>";
+            var header = AppHelpers.LoadXmlDataFromFileContents(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+            AppData.Session = new GameSession();
+            Map map = AppSupportFunctions.CreateMap(header);
+            map.XmlHeader = header;
+
+            StateSaveLoading.SaveStaticObjects(map, "areas_state_static");
+            StateSaveLoading.Save(map, "areas_state");
+            while (StateSaveLoading.IsSaving)
+            {
+                Thread.Sleep(10);
+            }
+            StateSaveLoading.Load("areas_state", "areas_state_static");
+
+            Assert.Equal(new[] { 2, 2 }, AppData.Session.Map.Areas.Select(area => area.MapObjects.Count(o => o.Type == MapObjectType.Wall)));
+            Assert.Equal((5, 5, 3, 2), (AppData.Session.Map.Areas[1].X, AppData.Session.Map.Areas[1].Y, AppData.Session.Map.Areas[1].Width, AppData.Session.Map.Areas[1].Height));
         }
 
         [Fact]
